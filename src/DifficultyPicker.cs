@@ -82,7 +82,7 @@ internal static class DifficultyPicker
             button.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnLeft = buttons[1 - index], selectOnRight = buttons[1 - index], selectOnDown = speed };
         }
 
-        SagaArt.Label(overlay, font, "Pause", "Game paused", 20, new Vector2(190f, 28f), SagaArt.Point(841f, 837f));
+        SagaArt.Label(overlay, font, "Pause", "Game paused", 20, new Vector2(190f, 28f), SagaArt.Point(841f, 837f), SagaArt.Cream);
         // This must run after speed and start exist, because Select rebuilds their navigation.
         // Focus comes last, once Current is set.
         selectedFast = false;
@@ -109,7 +109,7 @@ internal static class DifficultyPicker
         tall.localRotation = Quaternion.Euler(0f, 0f, 45f);
         RewardPicker.ImageOn(shortStroke, null, SagaArt.Gold);
         RewardPicker.ImageOn(tall, null, SagaArt.Gold);
-        SagaArt.Label(row, font, "Spawn speed", "×2 spawn speed", 26, new Vector2(286f, 40f), new Vector2(30f, 0f));
+        SagaArt.Label(row, font, "Spawn speed", "×2 spawn speed", 26, new Vector2(286f, 40f), new Vector2(30f, 0f), SagaArt.Cream);
         Button button = row.gameObject.AddComponent<Button>();
         button.targetGraphic = box;
         // The lambda reads the speed field at click time, by which point ShowInGame has assigned

@@ -622,28 +622,7 @@ namespace OdinsTrials
                 clump.transform.localPosition = new Vector3(
                     Mathf.Sin(angle) * 46f, 0f, Mathf.Cos(angle) * 46f);
                 clump.transform.localRotation = Quaternion.Euler(0f, tree * 137f, 0f);
-                if (Current == 5 || Current == 6)
-                {
-                    ArenaVisuals.Geometry(treePrefab.transform, clump.transform, false);
-                    continue;
-                }
-                // Only visible meshes are copied, with no colliders, so the ring cannot block
-                // movement.
-                foreach (MeshFilter source in treePrefab.GetComponentsInChildren<MeshFilter>(true)
-                         .Where(m => m.sharedMesh && m.GetComponent<MeshRenderer>() &&
-                                     m.gameObject.activeSelf))
-                {
-                    GameObject child = new GameObject("Fir mesh");
-                    child.transform.SetParent(clump.transform, false);
-                    // Each mesh keeps its pose relative to the prefab root, so the copy matches
-                    // the prefab under the clump.
-                    child.transform.localPosition = treePrefab.transform.InverseTransformPoint(source.transform.position);
-                    child.transform.localRotation = Quaternion.Inverse(treePrefab.transform.rotation) * source.transform.rotation;
-                    child.transform.localScale = (treePrefab.transform.worldToLocalMatrix *
-                                                  source.transform.localToWorldMatrix).lossyScale;
-                    child.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
-                    child.AddComponent<MeshRenderer>().sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
-                }
+                ArenaVisuals.Geometry(treePrefab.transform, clump.transform, false);
             }
         }
     }
@@ -720,6 +699,137 @@ namespace OdinsTrials
         {
             foreach (Mesh mesh in Owned) if (mesh) Destroy(mesh);
             Owned.Clear();
+        }
+    }
+
+    /// <summary>
+    /// Copies of a prefab's meshes for the arena's decoration: visual only, with no colliders.
+    /// </summary>
+    internal static class ArenaVisuals
+    {
+        internal static void Geometry(Transform treePrefab, Transform clump, bool includeInactive)
+        {
+            // Only visible meshes are copied, with no colliders, so the ring cannot block
+            // movement.
+            foreach (MeshFilter source in treePrefab.GetComponentsInChildren<MeshFilter>(true)
+                     .Where(m => m.sharedMesh && m.GetComponent<MeshRenderer>() &&
+                                 (includeInactive || m.gameObject.activeSelf)))
+            {
+                GameObject child = new GameObject("Fir mesh");
+                child.transform.SetParent(clump.transform, false);
+                // Each mesh keeps its pose relative to the prefab root, so the copy matches
+                // the prefab under the clump.
+                child.transform.localPosition = treePrefab.transform.InverseTransformPoint(source.transform.position);
+                child.transform.localRotation = Quaternion.Inverse(treePrefab.transform.rotation) * source.transform.rotation;
+                child.transform.localScale = (treePrefab.transform.worldToLocalMatrix *
+                                              source.transform.localToWorldMatrix).lossyScale;
+                child.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
+                child.AddComponent<MeshRenderer>().sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
+            }
+        }
+
+        private static readonly int[] faces =
+        {
+            0, 1, 3, 0, 3, 2, 4, 6, 7, 4, 7, 5, 0, 4, 5, 0, 5, 1,
+            2, 3, 7, 2, 7, 6, 0, 2, 6, 0, 6, 4, 1, 5, 7, 1, 7, 3
+        };
+
+        /// <summary>
+        /// A box of the given size centred on position, with a mesh of its own that the owner destroys
+        /// with itself.
+        /// </summary>
+        internal static GameObject Box(Transform parent, string name, Vector3 position, Vector3 size, ArenaStoneMeshes owner)
+        {
+            Vector3 half = size * 0.5f;
+            Mesh mesh = new Mesh { name = name };
+            mesh.vertices = Enumerable.Range(0, 8).Select(i => new Vector3(
+                (i & 4) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 1) == 0 ? -half.z : half.z)).ToArray();
+            mesh.triangles = faces;
+            mesh.RecalculateBounds();
+            owner.Owned.Add(mesh);
+            GameObject part = new GameObject(name);
+            part.transform.SetParent(parent, false);
+            part.transform.localPosition = position;
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            part.AddComponent<MeshRenderer>();
+            return part;
+        }
+
+        /// <summary>
+        /// Replaces the group of this name under root with a new, empty one that owns its meshes.
+        /// </summary>
+        internal static ArenaStoneMeshes Group(Transform root, string name)
+        {
+            Transform old = root.Find(name);
+            if (old)
+            {
+                // Detached first, so the new group is the only one under root before Destroy ends
+                // the frame.
+                old.SetParent(null, false);
+                UnityEngine.Object.Destroy(old.gameObject);
+            }
+            GameObject group = new GameObject(name);
+            group.transform.SetParent(root, false);
+            return group.AddComponent<ArenaStoneMeshes>();
+        }
+    }
+
+    /// <summary>
+    /// Two stone altars flanking the point where the boss enters, 32 units north of the centre.
+    /// </summary>
+    internal static class ArenaAltars
+    {
+        internal static void Build(Transform root)
+        {
+            GameObject stone = ZNetScene.instance ? ZNetScene.instance.GetPrefab("stone_wall_4x2") : null;
+            if (!stone) return;
+            // Each call replaces the altars built before.
+            Transform group = ArenaVisuals.Group(root, "Arena altars").transform;
+            foreach (float side in new[] { -1f, 1f })
+            {
+                GameObject altar = new GameObject("Arena altar");
+                altar.transform.SetParent(group, false);
+                altar.transform.localPosition = new Vector3(side * 6f, 0f, 32f);
+                altar.transform.localScale = new Vector3(0.5f, 0.6f, 1f);
+                ArenaVisuals.Geometry(stone.transform, altar.transform, false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Banks of mist along the outside of the four walls, so the Mistlands edge fades from view.
+    /// </summary>
+    internal static class ArenaMistBanks
+    {
+        internal static void Build(Transform root)
+        {
+            ArenaStoneMeshes banks = ArenaVisuals.Group(root, "Arena mist banks");
+            for (int side = 0; side < 4; side++)
+            {
+                bool northSouth = side < 2;
+                float edge = (side % 2 == 0 ? 1f : -1f) * 58f;
+                ArenaVisuals.Box(banks.transform, "Arena mist bank",
+                    new Vector3(northSouth ? edge : 0f, 2f, northSouth ? 0f : edge),
+                    northSouth ? new Vector3(8f, 4f, 124f) : new Vector3(124f, 4f, 8f), banks);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Embers drifting over the Ashlands floor edge: 24 small glowing motes at rising heights.
+    /// </summary>
+    internal static class ArenaAshEmbers
+    {
+        internal static void Build(Transform root)
+        {
+            ArenaStoneMeshes embers = ArenaVisuals.Group(root, "Arena ash embers");
+            for (int ember = 0; ember < 24; ember++)
+            {
+                float angle = ember * Mathf.PI / 12f, distance = 40f + ember % 3 * 4f;
+                ArenaVisuals.Box(embers.transform, "Arena ember",
+                    new Vector3(Mathf.Sin(angle) * distance, 1f + ember % 4, Mathf.Cos(angle) * distance),
+                    Vector3.one * 0.3f, embers);
+            }
         }
     }
 }

@@ -186,7 +186,7 @@ internal static class RunNativeState {
             if (arrow.m_spawnItem != null && Nearby(arrow.transform.position)) {
                 // Projectiles that carry an item are saved as drops 0.3 above the arena floor,
                 // upright.
-                s.Drops.Add(new RunDrop { Inventory = Item(arrow.m_spawnItem), Position = RunSnapshot.Point(new(arrow.transform.position.x, ArenaFloor.Elevation + .3f, arrow.transform.position.z)), Rotation = RunSnapshot.RotationOf(Quaternion.identity) });
+                s.Drops.Add(new RunDrop { Inventory = Item(arrow.m_spawnItem), Position = RunSnapshot.Point(new Vector3(arrow.transform.position.x, ArenaFloor.Elevation + .3f, arrow.transform.position.z)), Rotation = RunSnapshot.RotationOf(Quaternion.identity) });
                 s.RequiredItems.Add(Techniques.Prefab(arrow.m_spawnItem));
             }
     }

@@ -232,6 +232,28 @@ sealed class SurvivalProgress
   internal void Redeal(HandPool pool) => DealCore(pool, true);
 
   /// <summary>
+  /// Uses one reroll to deal the pending reward again. Refused, changing nothing, when no reroll is
+  /// left, nothing is pending, or the new deal isn't a different three-card hand.
+  /// </summary>
+  internal bool Reroll(HandPool pool)
+  {
+    if (Rerolls <= 0 || Pending <= 0) return false;
+    int[] before = Choices;
+    int hands = Hands;
+    var offers = new Dictionary<int, int>(Offers);
+    var lastOffered = new Dictionary<int, int>(LastOffered);
+    Choices = [];
+    Redeal(pool);
+    if (Choices.Length == 3 && !Choices.OrderBy(id => id).SequenceEqual(before.OrderBy(id => id)))
+    {
+      Rerolls--;
+      return true;
+    }
+    Choices = before; Hands = hands; Offers = offers; LastOffered = lastOffered;
+    return false;
+  }
+
+  /// <summary>
   /// Does nothing while no hand is pending or one is still shown, so Redeal needs Choices cleared
   /// first. With fewer than three distinct candidates, no hand is set and Pending is unchanged.
   /// </summary>
