@@ -89,13 +89,13 @@ public sealed class Driver
     // ---- The screen: every visible text and control of the interface, in order ----
 
     /// <summary>What is on screen: texts, and [buttons] with their labels, skipping hidden or faded parts.</summary>
-    static IEnumerable<(string line, Selectable control)> Visible()
+    static IEnumerable<(string line, Selectable control, float y)> Visible()
     {
         foreach (var canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).OrderBy(c => c.sortingOrder))
             foreach (var entry in Walk(canvas.transform)) yield return entry;
     }
 
-    static IEnumerable<(string, Selectable)> Walk(Transform t)
+    static IEnumerable<(string, Selectable, float)> Walk(Transform t)
     {
         if (!t.gameObject.activeInHierarchy) yield break;
         var group = t.GetComponent<CanvasGroup>();
@@ -105,11 +105,11 @@ public sealed class Driver
         {
             string label = Label(control);
             if (label != "")
-                yield return ("[" + label + "]" + (control is Toggle toggle ? (toggle.isOn ? " (on)" : " (off)") : "") + (control.IsInteractable() ? "" : " (disabled)"), control);
+                yield return ("[" + label + "]" + (control is Toggle toggle ? (toggle.isOn ? " (on)" : " (off)") : "") + (control.IsInteractable() ? "" : " (disabled)"), control, t.position.y);
             yield break;
         }
         var text = t.GetComponent<TMP_Text>();
-        if (text && text.enabled && Clean(text.text) != "") yield return (Clean(text.text), null);
+        if (text && text.enabled && Clean(text.text) != "") yield return (Clean(text.text), null, t.position.y);
         foreach (Transform child in t) foreach (var entry in Walk(child)) yield return entry;
     }
 
@@ -121,9 +121,17 @@ public sealed class Driver
         return string.Join(" ", control.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => Clean(t.text)).Where(t => t != "")).Replace("\n", " / ");
     }
 
+    /// <summary>Texts side by side, at one height, share a line.</summary>
     void Screen()
     {
-        foreach (var (line, _) in Visible()) Say(line);
+        string row = null; float height = float.NaN;
+        foreach (var (line, control, y) in Visible())
+        {
+            if (row != null && !control && Mathf.Abs(y - height) < 1f && !line.Contains("\n")) { row += "  " + line; continue; }
+            if (row != null) Say(row);
+            row = line; height = control || line.Contains("\n") ? float.NaN : y;
+        }
+        if (row != null) Say(row);
     }
 
     Selectable Control(string text) => Visible().Where(v => v.control && Matches(v.line, text)).Select(v => v.control).FirstOrDefault();

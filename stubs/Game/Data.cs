@@ -58,7 +58,7 @@ public static class Boot
         "MeadPoisonResist Poison resistance 600 0 1", "MeadFrostResist Frost resistance 600 0 1", "BarleyWine Fire resistance 600 0 1",
         "MeadHasty Tailwind 300 0 1", "MeadBzerker Berserk 60 0 1",
     };
-    const string Materials = "GemstoneRed GemstoneBlue GemstoneGreen OrbThunderBlood OrbFrostFire AxeHead1 AxeHead2";
+    const string Materials = "Coins GemstoneRed GemstoneBlue GemstoneGreen OrbThunderBlood OrbFrostFire AxeHead1 AxeHead2";
     const string Trophies = "TrophyDeer TrophyEikthyr TrophyTheElder TrophyBonemass TrophyDragonQueen TrophyGoblinKing TrophySeekerQueen TrophyFader FrozenKingDrop CrownJewel";
     // Creatures by tier and faction.
     static readonly string[] Creatures =
@@ -73,7 +73,7 @@ public static class Boot
     static readonly Dictionary<string, string> BossDrops = new Dictionary<string, string>
     {
         ["Eikthyr"] = "TrophyEikthyr", ["gd_king"] = "TrophyTheElder", ["Bonemass"] = "TrophyBonemass", ["Dragon"] = "TrophyDragonQueen",
-        ["GoblinKing"] = "TrophyGoblinKing", ["SeekerQueen"] = "TrophySeekerQueen", ["Fader"] = "TrophyFader", ["FrozenKing_p3"] = "FrozenKingDrop CrownJewel", ["Deer"] = "TrophyDeer",
+        ["GoblinKing"] = "TrophyGoblinKing", ["SeekerQueen"] = "TrophySeekerQueen", ["Fader"] = "TrophyFader", ["FrozenKing_p3"] = "FrozenKingDrop CrownJewel", ["Deer"] = "TrophyDeer Coins",
     };
     static readonly Dictionary<string, string> RandomWeapons = new Dictionary<string, string>
     {
@@ -247,8 +247,9 @@ public static class Boot
         c.m_defaultItems = new[] { natural[tier] };
         if (RandomWeapons.TryGetValue(name, out var weapons)) c.m_randomWeapon = weapons.Split(' ').Select(Find).ToArray();
         go.GetComponent<CapsuleCollider>().radius = boss || name.StartsWith("Troll") ? 1.5f : .5f;
-        if (BossDrops.TryGetValue(name, out var drops))
-            go.GetComponent<CharacterDrop>().m_drops = drops.Split(' ').Select(d => new CharacterDrop.Drop { m_prefab = Find(d) }).ToList();
+        // Bosses drop their trophies; everything else drops a few coins.
+        go.GetComponent<CharacterDrop>().m_drops = (BossDrops.TryGetValue(name, out var drops) ? drops.Split(' ') : new[] { "Coins" })
+            .Select(d => new CharacterDrop.Drop { m_prefab = Find(d), m_amountMax = boss ? 1 : 3 }).ToList();
     }
 
     static void Pieces(GameObject unarmed)
