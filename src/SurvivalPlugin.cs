@@ -134,10 +134,11 @@ namespace OdinsTrials
             if (!Active || RewardingClear)
                 return;
             string group = Party;
+            // Finished before "leave" is sent: on the host the reply ends the run at once, with
+            // the host's reason in place of this one.
+            Finish(false, Seconds, reason);
             if (Session.Ready)
                 Session.Send("leave", q => q.Write(group));
-            if (Active)
-                Finish(false, Seconds, reason);
         }
 
         internal void State(string group, ZDOID altar, Vector3 origin, int seconds,
