@@ -116,6 +116,8 @@ public sealed class Driver
     static string Label(Selectable control)
     {
         var cell = control.GetComponent<InventoryElement>();
+        // An empty cell that names itself in its tooltip (an equipment slot) shows that name.
+        if (cell && !cell.m_icon.enabled && cell.m_tooltip && cell.m_tooltip.m_topic != "") return Clean(cell.m_tooltip.m_topic);
         if (cell && cell.m_icon.enabled && cell.m_tooltip && cell.m_tooltip.m_topic != "")
             return Clean(cell.m_tooltip.m_topic + " " + (cell.m_quality.enabled ? cell.m_quality.text : "") + " " + (cell.m_amount.enabled ? cell.m_amount.text : "")).Replace("\n", " / ");
         return string.Join(" ", control.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => Clean(t.text)).Where(t => t != "")).Replace("\n", " / ");
@@ -134,7 +136,9 @@ public sealed class Driver
         if (row != null) Say(row);
     }
 
-    Selectable Control(string text) => Visible().Where(v => v.control && Matches(v.line, text)).Select(v => v.control).FirstOrDefault();
+    /// <summary>The first control whose label is the text, else the first whose label contains it.</summary>
+    Selectable Control(string text) => Visible().Where(v => v.control && Matches(v.line, text))
+        .OrderBy(v => v.line.StartsWith("[" + text + "]", StringComparison.OrdinalIgnoreCase) ? 0 : 1).Select(v => v.control).FirstOrDefault();
 
     void Click(string text)
     {
