@@ -19,7 +19,8 @@ public class Character : MonoBehaviour
     public EffectList m_deathEffects = new EffectList();
     protected ZNetView m_nview;
     protected SEMan m_seman;
-    float m_maxAirAltitude, m_maxHealth, m_currentHealth, m_staggerDamage, m_staggerTimer, m_lavaHeat, m_fallSpeed;
+    protected float m_maxAirAltitude;
+    float m_maxHealth, m_currentHealth, m_staggerDamage, m_staggerTimer, m_lavaHeat, m_fallSpeed;
     HitData m_lastHit;
     int m_level = 1;
     protected bool m_dead, m_onGround;
@@ -490,7 +491,7 @@ public class Player : Humanoid
         m_teleportTargetPos = pos; m_teleportTargetRot = rot;
         return true;
     }
-    /// <summary>A second after starting the player is moved; the trip ends once the area there has loaded.</summary>
+    /// <summary>A second after starting the player is moved (no fall: heights count from where he lands); the trip ends once the area there has loaded.</summary>
     void UpdateTeleport(float dt)
     {
         if (!m_teleporting) return;
@@ -499,6 +500,7 @@ public class Player : Humanoid
         {
             m_teleported = true;
             transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+            m_maxAirAltitude = m_teleportTargetPos.y;
             if (ZNet.instance) ZNet.instance.SetReferencePosition(m_teleportTargetPos);
         }
         if (m_teleported && m_teleportTimer > 2f && ZNetScene.instance && ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) m_teleporting = false;

@@ -101,6 +101,7 @@ public static class Boot
     static GameObject Item(string name, ItemType type, Action<ItemDrop.ItemData.SharedData> setup = null)
     {
         var go = Asset(name, typeof(ZNetView), typeof(ItemDrop));
+        Model(go.transform, "model", Vector3.one * .4f, Vector3.up * .2f, stone);
         var data = go.GetComponent<ItemDrop>().m_itemData;
         var s = data.m_shared;
         s.m_name = Title(name); s.m_itemType = type; s.m_icons = new[] { Icon() }; s.m_attack = null;
