@@ -134,7 +134,9 @@ public sealed class Driver
         if (row != null) Say(row);
     }
 
-    Selectable Control(string text) => Visible().Where(v => v.control && Matches(v.line, text)).Select(v => v.control).FirstOrDefault();
+    /// <summary>The first control whose label is the text, else the first whose label holds it.</summary>
+    Selectable Control(string text) => Visible().Where(v => v.control && Matches(v.line, text))
+        .OrderBy(v => v.line.StartsWith("[" + text + "]", StringComparison.OrdinalIgnoreCase) ? 0 : 1).Select(v => v.control).FirstOrDefault();
 
     void Click(string text)
     {
@@ -242,11 +244,22 @@ public sealed class Driver
                 target += (away.sqrMagnitude > .01f ? away.normalized : Vector3.back) * 1.5f;
             }
         }
-        if (ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(target, out float ground)) target.y = ground + .05f;
-        player.transform.position = target;
+        float ground = 0;
+        bool known = ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(target, out ground);
+        if (known) target.y = ground + .05f;
+        SetDown(player, target);
         if (thing) player.transform.rotation = Quaternion.LookRotation(new Vector3(thing.transform.position.x - target.x, 0, thing.transform.position.z - target.z) + Vector3.forward * 1e-4f);
         Host.Step(Frame);
+        // Ground that loads as the player arrives is stood on too.
+        if (!known && ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(target, out ground)) { target.y = ground + .05f; SetDown(player, target); }
         Say($"You are at ({player.transform.position.x:0.0}, {player.transform.position.z:0.0}).");
+    }
+
+    /// <summary>A walk, not a fall: any fall is measured from where the walk ends.</summary>
+    static void SetDown(Player player, Vector3 target)
+    {
+        player.transform.position = target;
+        typeof(Character).GetField("m_maxAirAltitude", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(player, target.y);
     }
 
     void Attack(bool secondary)
