@@ -74,7 +74,7 @@ public class AltarTests : Trial
         Join();
         var party = Mod.Party;
         Do("wait 3", "goto Greyling");
-        Assert.Contains("You ended Survival.", Do("wait 40"));
+        Assert.Contains("Your run ended.", Do("wait 40"));
         Assert.False(Mod.Active);
         Assert.Empty(Pack(party));
     }
