@@ -509,8 +509,8 @@ public class Player : Humanoid
     /// <summary>Drops that weren't dropped by the player are picked up within 1.5 m.</summary>
     void AutoPickup()
     {
-        foreach (var drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-            if (drop.m_autoPickup && Vector3.Distance(drop.transform.position, transform.position) < 1.5f && Pickup(drop.gameObject))
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+            if (drop.gameObject.activeInHierarchy && drop.m_autoPickup && Vector3.Distance(drop.transform.position, transform.position) < 1.5f && Pickup(drop.gameObject))
                 Message(MessageHud.MessageType.TopLeft, "Picked up " + Localization.instance.Localize(drop.m_itemData.m_shared.m_name));
     }
 

@@ -20,7 +20,7 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
     /// <summary>The player picks the drop up by walking near it; not for what the player dropped.</summary>
     public bool m_autoPickup = true;

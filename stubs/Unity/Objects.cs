@@ -49,7 +49,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
             Host.Scene().SelectMany(g => g.GetComponentsInChildren<T>(false)).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public class ScriptableObject : Object

@@ -210,6 +210,10 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         public Vector3 center, size = Vector3.one;
+        /// <summary>The boxes awake in the scene, which raycasts test.</summary>
+        internal static readonly List<BoxCollider> Woken = new List<BoxCollider>();
+        void Awake() => Woken.Add(this);
+        void OnDestroy() => Woken.Remove(this);
     }
 
     public struct RaycastHit
@@ -240,9 +244,9 @@ namespace UnityEngine
         {
             hit = default; float best = maxDistance; bool found = false;
             direction = direction.normalized;
-            foreach (var box in Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None))
+            foreach (var box in BoxCollider.Woken)
             {
-                if (!box.enabled || box.isTrigger && query == QueryTriggerInteraction.Ignore || (layerMask & 1 << box.gameObject.layer) == 0) continue;
+                if (!box.enabled || !box.gameObject.activeInHierarchy || box.isTrigger && query == QueryTriggerInteraction.Ignore || (layerMask & 1 << box.gameObject.layer) == 0) continue;
                 var toLocal = box.transform.worldToLocalMatrix;
                 Vector3 o = toLocal.MultiplyPoint(origin) - box.center, d = toLocal.MultiplyVector(direction);
                 if (Slab(o, d, box.size * .5f, out float t, out Vector3 n))
