@@ -166,6 +166,22 @@ public class GearTests : Trial
     }
 
     [Fact]
+    public void AWornPieceIsReplacedInItsStripCellByTheNextStagesPiece()
+    {
+        Arena("HelmetLeather");
+        Do("use HelmetLeather");
+        Held("HelmetLeather").m_quality = 3;
+        Mod.Progress.EnterStage(2);
+        Assert.Contains("[Helmet berserker hood", Offer(ArmorPlan.Id(2, 3, false)));
+        Do("click Helmet berserker hood", "click CLAIM REWARD", "wait 1");
+        var hood = Held("HelmetBerserkerHood");
+        Assert.True(hood.m_equipped);
+        Assert.Equal(new Vector2i(0, Bag.GetHeight()), hood.m_gridPos);
+        Assert.Equal(3, hood.m_quality);
+        Assert.Null(Held("HelmetLeather"));
+    }
+
+    [Fact]
     public void AFullLeatherSetWidensTheBloodstonePickupAndHealsOnPickup()
     {
         Arena("HelmetLeather", "ArmorLeatherChest", "ArmorLeatherLegs", "SwordIron");

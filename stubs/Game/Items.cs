@@ -170,7 +170,7 @@ public class Inventory
         Changed(true, false);
         return true;
     }
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y, false);
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y, true);
     /// <summary>Puts the item in one cell: an empty one, or a stack of the same item with room.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck)
     {
