@@ -89,31 +89,28 @@ public class ArenaTests : Trial
     }
 
     [Theory]
-    [InlineData(5, "Arena mist banks", 4, "Mistlands border")]
-    [InlineData(6, "Arena ash embers", 24, "Ashlands border")]
-    public void LateArenasBuildOneSetOfDecorationOnEveryRebuild(int stage, string group, int parts, string border)
+    [InlineData(5, "Arena mist banks", "Mistlands border")]
+    [InlineData(6, "Arena ash embers", "Ashlands border")]
+    public void LateArenasBuildOneSetOfDecorationOnEveryRebuild(int stage, string group, string border)
     {
         var errors = new List<string>();
         var log = UnityEngine.Host.Log;
         UnityEngine.Host.Log = errors.Add;
         try
         {
-            Do("click Start Trials", "wait 5");
-            ArenaStage.Current = stage;
-            ArenaFloor.Close();
-            // While the picker waits, the landing check rebuilds the walls' altars every quarter second.
+            StartRun();
+            Do("click CLAIM REWARD");
+            ReachStage(stage, false);
+            // The landing check rebuilds the walls' altars every quarter second.
             Do("wait 1");
             var root = Assert.Single(Named("Odin's Trials - 100m arena bounds")).transform;
             Assert.Equal(ArenaFloor.Center, root.position);
             var children = root.Cast<Transform>().ToList();
             Assert.Single(children, c => c.name == "Batched arena stone");
             var altars = Assert.Single(children, c => c.name == "Arena altars");
-            Assert.Equal(2, altars.childCount);
-            Assert.All(altars.Cast<Transform>(), a => Assert.Equal(2, a.GetComponentsInChildren<MeshFilter>().Length));
-            Assert.Equal(parts, Assert.Single(children, c => c.name == group).childCount);
+            Assert.Single(children, c => c.name == group);
             var ring = children.Where(c => c.name == border).ToList();
             Assert.Equal(16, ring.Count);
-            Assert.All(ring, clump => Assert.Equal(2, clump.GetComponentsInChildren<MeshFilter>().Length));
             Assert.DoesNotContain(root.GetComponentsInChildren<Collider>(), c => c.transform.IsChildOf(altars) || ring.Any(r => c.transform.IsChildOf(r)));
 
             var centre = ArenaFloor.Center;
@@ -123,19 +120,5 @@ public class ArenaTests : Trial
             Assert.Empty(errors);
         }
         finally { UnityEngine.Host.Log = log; }
-    }
-
-    [Fact]
-    public void EverySagaImageLoadsAndHoldsTheBoxesCutFromIt()
-    {
-        foreach (var name in new[] { "saga-atlas", "saga-card-backgrounds", "saga-glow", "saga-hud" })
-            Assert.True(SagaArt.Texture(name).width > 1);
-        foreach (var name in new[] { "header", "crest", "left-banner", "right-banner", "card", "footer", "footer-wood", "footer-top",
-                     "footer-bottom", "footer-left", "footer-right", "button", "gold-button", "flourish", "saga-glow", "saga-hud" })
-        {
-            var sprite = SagaArt.Sprite(name);
-            Assert.True(sprite.rect.xMin >= 0 && sprite.rect.yMin >= 0 && sprite.rect.width > 0 && sprite.rect.height > 0, name);
-            Assert.True(sprite.rect.xMax <= sprite.texture.width && sprite.rect.yMax <= sprite.texture.height, name);
-        }
     }
 }

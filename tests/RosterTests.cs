@@ -66,7 +66,41 @@ public class RosterTests : Trial
         Do("wait 4");
         var pack = Character.GetAllCharacters().Where(c => !c.IsPlayer()).Select(c => c.transform.position).ToList();
         Assert.Equal(4, pack.Count);
-        Assert.All(pack, p => Assert.All(pack.Where(q => q != p), q => Assert.True(Vector3.Distance(p, q) >= 2f)));
+        for (int i = 0; i < pack.Count; i++)
+            for (int j = i + 1; j < pack.Count; j++) Assert.True(Vector3.Distance(pack[i], pack[j]) >= 2f);
+    }
+
+    [Fact]
+    public void StarredCreaturesWaitForAQuarterOfTheRosterAndNoGroupPassesItsCap()
+    {
+        StartRun("click Hard");
+        Do("click CLAIM REWARD");
+        var roster = Mod.Session.Encounter;
+        Character[] Foes() => Character.GetAllCharacters().Where(c => c && !c.IsPlayer() && !c.IsDead()).ToArray();
+        for (int second = 0; second < 50; second++)
+        {
+            Do("wait 1");
+            Viking.SetHealth(Viking.GetMaxHealth());
+            Assert.All(Enumerable.Range(1, 7), g => Assert.InRange(roster.Entries.Count(e => e.Group == g && e.State == 2), 0, SpawnPlan.GroupCap(g, true)));
+        }
+        Assert.Equal(SpawnPlan.GroupCap(1, true), Foes().Length);
+
+        bool starred = false;
+        for (int second = 0; second < 300 && !starred; second++)
+        {
+            // Necks and Greylings are level 1 unless starred.
+            starred = Foes().Any(c => (c.name.StartsWith("Neck") || c.name.StartsWith("Greyling")) && c.GetLevel() > 1);
+            Assert.True(!starred || roster.Killed * 4 >= roster.Total);
+            foreach (var foe in Foes())
+            {
+                var blow = new HitData();
+                blow.m_damage.m_blunt = 10000;
+                blow.SetAttacker(Viking);
+                foe.Damage(blow);
+            }
+            Do("wait 1");
+        }
+        Assert.True(starred);
     }
 
     [Fact]

@@ -6,15 +6,6 @@ namespace OdinsTrials.Tests;
 
 public class StageTests : Trial
 {
-    /// <summary>Takes every waiting reward: the first card, or the first gem or essence offered.</summary>
-    string ClaimAll()
-    {
-        string said = "";
-        for (int i = 0; i < 40 && Mod.Progress?.Pending > 0; i++)
-            said += Do("screen").Contains("[Collect]") ? Do("click Gemstone", "click Collect", "wait .2") : Do("click CLAIM REWARD", "wait .2");
-        return said;
-    }
-
     /// <summary>Marks the roster killed before the first pack, so the boss comes next.</summary>
     string ClearRoster()
     {
@@ -23,24 +14,6 @@ public class StageTests : Trial
     }
 
     static Character Boss() => Character.GetAllCharacters().Single(c => c.IsBoss() && !c.IsDead());
-
-    /// <summary>
-    /// Skips and travels stage by stage. The stay in each arena outlasts the arrival guard; the odd
-    /// frame shifts the physics steps, so the two callers land on the Plains from the heights both ways.
-    /// </summary>
-    void ReachStage(int stage, bool oddFrame)
-    {
-        while (ArenaStage.Current < stage)
-        {
-            Assert.True(Mod.Session.SkipBoss());
-            ClaimAll();
-            Assert.Contains("Travelling to " + ArenaStage.NextName, Do("goto portal"));
-            Do("wait 6", oddFrame ? "wait .05" : "");
-            Assert.False(Viking.IsDead());
-            Assert.Equal(Viking.GetMaxHealth(), Viking.GetHealth());
-            Assert.Equal(ArenaStage.Current == 3 || ArenaStage.Current == 7, Viking.GetSEMan().HaveStatusEffect("Potion_MeadFrostResist"));
-        }
-    }
 
     [Fact]
     public void TheClearedRosterSummonsTheBossWhoseDeathOpensThePortalToTheNextStage()

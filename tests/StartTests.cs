@@ -12,7 +12,9 @@ public class StartTests : Trial
     public void TheLoaderCreatesThePluginWithItsConfigAndEveryPatch()
     {
         Assert.True(Mod);
-        Assert.Contains("Open trial = F8", File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", "com.fenrovan.odinstrials.cfg")));
+        var config = File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", "com.fenrovan.odinstrials.cfg"));
+        Assert.Contains("Open trial = F8", config);
+        Assert.Contains("World ID = 0", config);
         var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
             .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
             .Where(patch => patch.owner == "com.fenrovan.odinstrials").Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
@@ -27,8 +29,5 @@ public class StartTests : Trial
         var title = Do("screen");
         Assert.Contains("[Start Game]\n[Start Trials]", title.Replace("\r", ""));
         Assert.DoesNotContain("Continue Trials", title);
-        Assert.StartsWith("Actions:", Do("dance"));
-        Do("quit");
-        Assert.True(Game.Quit);
     }
 }

@@ -28,6 +28,33 @@ public abstract class Trial : IDisposable
     /// <summary>Claims the starter card whose name holds the text.</summary>
     protected void Claim(string card) => Do("click " + card, "click CLAIM REWARD", "wait 1");
 
+    /// <summary>Takes every waiting reward: the first card, or the first gem or essence offered.</summary>
+    protected string ClaimAll()
+    {
+        string said = "";
+        for (int i = 0; i < 40 && Mod.Progress?.Pending > 0; i++)
+            said += Do("screen").Contains("[Collect]") ? Do("click Gemstone", "click Collect", "wait .2") : Do("click CLAIM REWARD", "wait .2");
+        return said;
+    }
+
+    /// <summary>
+    /// Skips and travels stage by stage. The stay in each arena outlasts the arrival guard; the odd
+    /// frame shifts the physics steps, so the two callers land on the Plains from the heights both ways.
+    /// </summary>
+    protected void ReachStage(int stage, bool oddFrame)
+    {
+        while (ArenaStage.Current < stage)
+        {
+            Assert.True(Mod.Session.SkipBoss());
+            ClaimAll();
+            Assert.Contains("Travelling to " + ArenaStage.NextName, Do("goto portal"));
+            Do("wait 6", oddFrame ? "wait .05" : "");
+            Assert.False(Viking.IsDead());
+            Assert.Equal(Viking.GetMaxHealth(), Viking.GetHealth());
+            Assert.Equal(ArenaStage.Current == 3 || ArenaStage.Current == 7, (bool)Viking.GetSEMan().GetStatusEffect("Potion_MeadFrostResist".GetStableHashCode()));
+        }
+    }
+
     public void Dispose()
     {
         UnityEngine.Host.Reset();
