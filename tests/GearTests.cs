@@ -9,7 +9,6 @@ namespace OdinsTrials.Tests;
 public class GearTests : Trial
 {
     static Inventory Bag => Viking.GetInventory();
-    static ItemDrop.ItemData Held(string prefab) => Bag.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
     /// <summary>Puts 20 of an ammo, 2 of anything else that stacks, or 1, into the player's inventory.</summary>
     static void Give(params string[] prefabs)
     {

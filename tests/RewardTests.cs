@@ -22,18 +22,6 @@ public class RewardTests : Trial
         return Do("click CLAIM REWARD");
     }
 
-    /// <summary>Skips the stage's boss, claims what it owed and walks through the portal.</summary>
-    void NextStage()
-    {
-        int stage = Mod.Progress.BiomeStage;
-        Mod.Session.SkipBoss();
-        for (int i = 0; i < 40 && Mod.Progress.Pending > 0; i++)
-            if (Do("click CLAIM REWARD").Contains("No button") && Do("click Collect").Contains("No button")) Do("key Escape");
-        Do("goto portal_wood", "interact");
-        for (int i = 0; i < 30 && Mod.Progress.BiomeStage == stage; i++) Do("wait 0.2");
-        Assert.Equal(stage + 1, Mod.Progress.BiomeStage);
-    }
-
     /// <summary>Fills every free cell of the inventory with a trophy.</summary>
     static void Fill()
     {
@@ -56,9 +44,6 @@ public class RewardTests : Trial
         StartRun();
         Assert.Contains("Received Club at Q1.", Offer(WeaponPlan.NewId(0, 1)));
     }
-
-    static ItemDrop.ItemData Held(string prefab) =>
-        Viking.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
 
     [Fact]
     public void RerollDealsANewHandAndIsDisabledWithNoneLeft()
@@ -181,7 +166,7 @@ public class RewardTests : Trial
         Offer(-1300);
         Offer(WeaponPlan.NewId(0, 6));
         Do("use Club");
-        NextStage();
+        ReachStage(1, false);
         // Each newly reached stage adds a reroll.
         Assert.Contains("[REROLL  3]", Do("key Escape", "click Skip biome", "screen"));
         var club = Held("Club");
@@ -210,7 +195,7 @@ public class RewardTests : Trial
     /// <summary>Reaches the stage, skips it and claims until its infusion card is dealt.</summary>
     void InfusionDue(int stage, int card)
     {
-        while (Mod.Progress.BiomeStage < stage) NextStage();
+        ReachStage(stage, false);
         Do("key Escape", "click Skip biome");
         // The card may come sooner from the pool, but is dealt for sure five levels into the stage.
         while (!Mod.Progress.Choices.Contains(card) && Mod.Progress.RewardLevel - Mod.Progress.StageStartLevel < 5)

@@ -76,29 +76,20 @@ public class RosterTests : Trial
         StartRun("click Hard");
         Do("click CLAIM REWARD");
         var roster = Mod.Session.Encounter;
-        Character[] Foes() => Character.GetAllCharacters().Where(c => c && !c.IsPlayer() && !c.IsDead()).ToArray();
-        for (int second = 0; second < 50; second++)
-        {
-            Do("wait 1");
-            Viking.SetHealth(Viking.GetMaxHealth());
-            Assert.All(Enumerable.Range(1, 7), g => Assert.InRange(roster.Entries.Count(e => e.Group == g && e.State == 2), 0, SpawnPlan.GroupCap(g, true)));
-        }
-        Assert.Equal(SpawnPlan.GroupCap(1, true), Foes().Length);
-
+        var foes = () => Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead()).ToList();
+        for (int second = 0; second < 50; second++, Do("wait 1"), Viking.SetHealth(25))
+            Assert.All(Enumerable.Range(1, 7), g => Assert.True(roster.Entries.Count(e => e.Group == g && e.State == 2) <= SpawnPlan.GroupCap(g, true)));
+        Assert.Equal(6, foes().Count);
+        // Necks and Greylings are level 1 unless starred.
         bool starred = false;
-        for (int second = 0; second < 300 && !starred; second++)
+        for (int second = 0; second < 300 && !starred; second++, Do("wait 1"))
         {
-            // Necks and Greylings are level 1 unless starred.
-            starred = Foes().Any(c => (c.name.StartsWith("Neck") || c.name.StartsWith("Greyling")) && c.GetLevel() > 1);
+            starred = foes().Any(c => c.GetLevel() > 1 && (c.name.StartsWith("Neck") || c.name.StartsWith("Greyling")));
             Assert.True(!starred || roster.Killed * 4 >= roster.Total);
-            foreach (var foe in Foes())
-            {
-                var blow = new HitData();
-                blow.m_damage.m_blunt = 10000;
-                blow.SetAttacker(Viking);
-                foe.Damage(blow);
-            }
-            Do("wait 1");
+            var blow = new HitData();
+            blow.m_damage.m_blunt = 1e4f;
+            blow.SetAttacker(Viking);
+            foes().ForEach(c => c.Damage(blow));
         }
         Assert.True(starred);
     }

@@ -24,7 +24,7 @@ public class StartTests : Trial
     }
 
     [Fact]
-    public void TheTitleShowsStartTrialsBesideTheGamesStartAndTakesActions()
+    public void TheTitleShowsStartTrialsBesideTheGamesStart()
     {
         var title = Do("screen");
         Assert.Contains("[Start Game]\n[Start Trials]", title.Replace("\r", ""));

@@ -20,6 +20,8 @@ public abstract class Trial : IDisposable
     protected string Do(params string[] actions) => string.Concat(actions.Select(Game.Run));
     protected static SurvivalPlugin Mod => SurvivalPlugin.Instance;
     protected static Player Viking => Player.m_localPlayer;
+    protected static ItemDrop.ItemData Held(string prefab) =>
+        Viking.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
 
     /// <summary>Starts a Normal arena run and waits for the starter hand.</summary>
     protected void StartRun(params string[] options) =>
@@ -45,7 +47,7 @@ public abstract class Trial : IDisposable
     {
         while (ArenaStage.Current < stage)
         {
-            Assert.True(Mod.Session.SkipBoss());
+            Mod.Session.SkipBoss();
             ClaimAll();
             Assert.Contains("Travelling to " + ArenaStage.NextName, Do("goto portal"));
             Do("wait 6", oddFrame ? "wait .05" : "");

@@ -172,7 +172,6 @@ public class Humanoid : Character
     float m_blockTimer = -1;
     readonly List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
     public ItemDrop.ItemData LeftItem => m_leftItem;
-    public ItemDrop.ItemData RightItem => m_rightItem;
 
     protected override void Awake()
     {
@@ -366,8 +365,8 @@ public class Player : Humanoid
     readonly List<Food> m_foods = new List<Food>();
     long m_playerID;
     string m_playerName = "";
-    bool m_teleporting, m_teleported, m_queuedDodge;
-    float m_teleportTimer, m_dodgeTimer;
+    bool m_teleporting, m_teleported;
+    float m_teleportTimer;
     internal float m_introTimer;
     Vector3 m_teleportTargetPos;
     Quaternion m_teleportTargetRot;
@@ -460,19 +459,8 @@ public class Player : Humanoid
     /// <summary>Index 0 is movement speed: the sum of the worn items' movement modifiers.</summary>
     public float GetEquipmentModifier(int index) => index == 0 ? GetInventory().GetAllItems().Where(i => i.m_equipped).Sum(i => i.m_shared.m_movementModifier) : 0f;
 
-    public void Dodge() => m_queuedDodge = true;
-    public override bool InDodge() => m_dodgeTimer > 0;
-    public override bool IsDodgeInvincible() => InDodge();
     public float GetDodgeStaminaUse() => m_dodgeStaminaUse;
-    void UpdateDodge(float dt)
-    {
-        m_dodgeTimer -= dt;
-        if (!m_queuedDodge) return;
-        m_queuedDodge = false;
-        if (InAttack() || !HaveStamina(GetDodgeStaminaUse())) return;
-        UseStamina(GetDodgeStaminaUse());
-        m_dodgeTimer = .5f;
-    }
+    void UpdateDodge(float dt) { }
 
     public bool InIntro() => m_introTimer > 0;
     public bool InCutscene() => false;
@@ -752,9 +740,7 @@ public class BaseAI : MonoBehaviour
     protected Vector3 m_patrolPoint;
     protected virtual void Awake() => m_character = GetComponent<Character>();
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
-    public bool HuntPlayer() => m_huntPlayer;
     public void Alert() => m_alerted = true;
-    public bool IsAlerted() => m_alerted;
     public void SetPatrolPoint() => SetPatrolPoint(transform.position);
     public void SetPatrolPoint(Vector3 point) { m_patrol = true; m_patrolPoint = point; }
     /// <summary>Characters of different factions are enemies; tamed creatures side with players.</summary>
@@ -812,7 +798,6 @@ public class WearNTear : MonoBehaviour
     public float m_health = 100;
     float m_currentHealth;
     void Awake() => m_currentHealth = m_health;
-    public float GetHealth() => m_currentHealth;
     public void Damage(HitData hit) => ApplyDamage(hit.GetTotalDamage());
     /// <summary>Takes the damage off the piece's health; a piece at zero breaks.</summary>
     public bool ApplyDamage(float damage)

@@ -59,10 +59,10 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100, m_durabilityPerLevel = 50, m_durabilityDrain = 1, m_useDurabilityDrain = 1;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime;
-            public float m_movementModifier, m_eitrRegenModifier, m_homeItemsStaminaModifier;
+            public float m_movementModifier;
             public StatusEffect m_setStatusEffect, m_equipStatusEffect, m_attackStatusEffect, m_consumeStatusEffect;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
-            public float m_armor, m_armorPerLevel, m_blockPower, m_blockPowerPerLevel, m_timedBlockBonus = 1.5f, m_weight = 1;
+            public float m_armor, m_armorPerLevel, m_blockPower, m_blockPowerPerLevel, m_timedBlockBonus = 1.5f;
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
             public Attack m_attack = new Attack(), m_secondaryAttack;
         }
@@ -235,7 +235,6 @@ public class Inventory
             if (amount <= 0) return;
         }
     }
-    public void RemoveAll() { m_inventory.Clear(); Changed(true, false); }
 
     /// <summary>A grave takes every item of the dead player's inventory.</summary>
     public void MoveInventoryToGrave(Inventory original)
@@ -305,7 +304,7 @@ public class StatusEffect : ScriptableObject
     public string m_name = "";
     public Sprite m_icon;
     public float m_ttl;
-    protected float m_time;
+    protected internal float m_time;
     public float m_healthPerSecond, m_staminaRegenMultiplier = 1f;
     public Character m_character;
     public int NameHash() => name.Replace("(Clone)", "").Trim().GetStableHashCode();
@@ -326,14 +325,13 @@ public class SEMan
     public SEMan(Character character) { m_character = character; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
-    public bool HaveStatusEffect(string name) => GetStatusEffect(name.GetStableHashCode());
     public StatusEffect AddStatusEffect(StatusEffect effect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         if (!effect) return null;
         var existing = GetStatusEffect(effect.NameHash());
         if (existing)
         {
-            if (resetTime) HarmonyLib.AccessTools.Field(typeof(StatusEffect), "m_time").SetValue(existing, 0f);
+            if (resetTime) existing.m_time = 0f;
             return existing;
         }
         var copy = Object.Instantiate(effect);
@@ -391,7 +389,7 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public DamageTypes Add(DamageTypes per, int times) => new DamageTypes
         {
@@ -409,7 +407,7 @@ public class HitData
     public DamageTypes m_damage;
     public Skills.SkillType m_skill;
     public bool m_ranged, m_dodgeable = true, m_blockable = true;
-    public float m_pushForce, m_staggerMultiplier = 1f;
+    public float m_staggerMultiplier = 1f;
     public Vector3 m_point, m_dir;
     public ZDOID m_attacker;
     public float GetTotalDamage() => m_damage.GetTotalDamage();

@@ -27,7 +27,6 @@ public static class ZLog
     public static readonly List<string> Lines = new List<string>();
     public static void Log(object text) => Lines.Add(text?.ToString());
     public static void LogWarning(object text) => Lines.Add("Warning: " + text);
-    public static void LogError(object text) => Lines.Add("Error: " + text);
 }
 
 public static class ZDOVars
@@ -35,7 +34,6 @@ public static class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_location = "location".GetStableHashCode();
-    public static readonly int s_tag = "tag".GetStableHashCode();
 }
 
 public struct ZDOID
@@ -75,8 +73,6 @@ public class ZDO
     public void Set(int hash, object value) => values[hash] = value;
     public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, int value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, long value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, float value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, ZDOID value) => Set(key.GetStableHashCode(), value);
     public void Set(int hash, byte[] value) => values[hash] = value;
@@ -85,7 +81,6 @@ public class ZDO
     public int GetInt(string key, int fallback = 0) => Get(key.GetStableHashCode(), fallback);
     public int GetInt(int hash, int fallback = 0) => Get(hash, fallback);
     public long GetLong(int hash, long fallback = 0) => Get(hash, fallback);
-    public float GetFloat(string key, float fallback = 0) => Get(key.GetStableHashCode(), fallback);
     public bool GetBool(string key, bool fallback = false) => Get(key.GetStableHashCode(), fallback);
     public ZDOID GetZDOID(string key) => Get(key.GetStableHashCode(), ZDOID.None);
     public byte[] GetByteArray(int hash) => Get<byte[]>(hash, null);
@@ -224,7 +219,6 @@ public class ZPackage
         writer = new BinaryWriter(stream); reader = new BinaryReader(stream);
     }
     public void Write(int v) => writer.Write(v);
-    public void Write(uint v) => writer.Write(v);
     public void Write(long v) => writer.Write(v);
     public void Write(float v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
@@ -232,10 +226,8 @@ public class ZPackage
     public void Write(byte[] v) { writer.Write(v.Length); writer.Write(v); }
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
-    public void Write(Quaternion v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); writer.Write(v.w); }
     public void Write(ZPackage v) => Write(v.GetArray());
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public bool ReadBool() => reader.ReadBoolean();
@@ -243,11 +235,9 @@ public class ZPackage
     public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] GetArray() => stream.ToArray();
     public void SetPos(int pos) => stream.Position = pos;
-    public int GetPos() => (int)stream.Position;
     public int Size() => (int)stream.Length;
 }
 

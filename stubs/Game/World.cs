@@ -36,7 +36,6 @@ public class World
     public long m_uid;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     public SaveDataError m_dataError;
-    public World() { }
     public World(string name, string seed)
     {
         m_name = name; m_seedName = seed; m_seed = seed.GetStableHashCode();
@@ -82,7 +81,6 @@ public class PlayerProfile
     public void SetName(string name) => m_playerName = name;
     public string GetName() => m_playerName;
     public string GetFilename() => m_filename;
-    public long GetPlayerID() => m_playerID;
     public bool Save()
     {
         File.WriteAllLines(PathOf(m_filename), new[] { "name=" + m_playerName, "id=" + m_playerID, "firstSpawn=" + m_firstSpawn,
@@ -337,7 +335,6 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static float m_staminaRate = 1f;
-    static bool paused;
     internal PlayerProfile m_playerProfile;
     float m_respawnWait;
     void Awake() => instance = this;
@@ -397,7 +394,6 @@ public class Game : MonoBehaviour
 
     void OnApplicationQuit() { if (Player.m_localPlayer) SavePlayerProfile(); }
 
-    public static void Pause() { paused = true; Time.timeScale = 0f; }
-    public static void Unpause() { paused = false; Time.timeScale = 1f; }
-    public static bool IsPaused() => paused;
+    public static void Pause() => Time.timeScale = 0f;
+    public static void Unpause() => Time.timeScale = 1f;
 }

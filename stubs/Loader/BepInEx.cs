@@ -50,8 +50,6 @@ namespace BepInEx.Logging
             File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), $"[{level,-7}:{source,10}] {data}\n");
         }
         public void LogInfo(object data) => Write("Info", data);
-        public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
     }
 }
 
@@ -78,7 +76,6 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<string, string> read = new Dictionary<string, string>();
-        public string ConfigFilePath => path;
         public ConfigFile(string path, bool saveOnInit)
         {
             this.path = path;

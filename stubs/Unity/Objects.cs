@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum Space { World, Self }
-    public enum HideFlags { None }
 
     public class Object
     {
@@ -20,7 +19,6 @@ namespace UnityEngine
         string label;
         internal bool destroyed;
         public virtual string name { get => label ?? ""; set => label = value; }
-        public HideFlags hideFlags;
         public int GetInstanceID() => id;
         internal void Renew() { id = ++ids; destroyed = false; }
         static bool Gone(Object o) => o is null || o.destroyed;
@@ -32,8 +30,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object o) => Host.Destroy(o);
-        public static void Destroy(Object o, float delay) => Host.Destroy(o);
-        public static void DestroyImmediate(Object o) => Host.DestroyNow(o);
         public static void DontDestroyOnLoad(Object o)
         {
             var go = o as GameObject ?? (o as Component)?.gameObject;
@@ -71,8 +67,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool self = true, asset, keep;
         public int layer;
-        public string tag = "Untagged";
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -108,7 +102,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T && !c.destroyed);
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -141,9 +134,7 @@ namespace UnityEngine
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : ""; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -165,7 +156,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public void Invoke(string method, float delay) => Host.Later(delay, () => Host.Call(this, method));
-        public void CancelInvoke() { }
     }
 
     public class Transform : Component, IEnumerable
@@ -179,10 +169,8 @@ namespace UnityEngine
         public Transform parent { get => up; set => SetParent(value, true); }
         public Transform root => up ? up.root : this;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 world = position; Quaternion turn = rotation;
@@ -226,8 +214,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => localToWorldMatrix.lossyScale;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 eulerAngles => new Vector3(0, Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg, 0);
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -247,19 +233,12 @@ namespace UnityEngine
         public static int width = 1920, height = 1080;
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) { }
-        public static void LogWarning(object message) { }
-        public static void LogError(object message) => System.Console.Error.WriteLine(message);
-    }
-
     public static class Application
     {
         public static void Quit() => Host.Quit();
     }
 
-    public class UnityException : Exception { public UnityException(string message) : base(message) { } }
+    public class UnityException : Exception { }
 
     /// <summary>
     /// The stand-in's frame loop and object registry. The start program and the tests call Step to let
@@ -441,7 +420,7 @@ namespace UnityEngine
 
         static GameObject Tree(GameObject source, Dictionary<object, object> map)
         {
-            var g = new GameObject(source.name) { layer = source.layer, tag = source.tag, self = source.self };
+            var g = new GameObject(source.name) { layer = source.layer, self = source.self };
             if (source.transform is RectTransform && !(g.transform is RectTransform))
             {
                 var rect = new RectTransform { gameObject = g };

@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg);
 
     [Serializable]
     public class PersistentCall
@@ -26,8 +25,6 @@ namespace UnityEngine.Events
         [NonSerialized] List<UnityAction> calls;
         List<UnityAction> Calls => calls ??= new List<UnityAction>();
         public void AddListener(UnityAction call) => Calls.Add(call);
-        public void RemoveListener(UnityAction call) => Calls.Remove(call);
-        public void RemoveAllListeners() => Calls.Clear();
         public int GetPersistentEventCount() => persistent.Count;
         public string GetPersistentMethodName(int index) => persistent[index].methodName;
         /// <summary>A listener saved with the scene: a method of the target, called by name.</summary>
@@ -38,15 +35,6 @@ namespace UnityEngine.Events
                 if (p.target) p.target.GetType().GetMethod(p.methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(p.target, null);
             foreach (var call in Calls.ToArray()) call();
         }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0>
-    {
-        [NonSerialized] List<UnityAction<T0>> calls;
-        List<UnityAction<T0>> Calls => calls ??= new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => Calls.Add(call);
-        public void Invoke(T0 arg) { foreach (var call in Calls.ToArray()) call(arg); }
     }
 }
 
@@ -159,17 +147,15 @@ namespace UnityEngine.UI
     public class Toggle : Selectable
     {
         public bool isOn;
-        public Events.UnityEvent<bool> onValueChanged = new Events.UnityEvent<bool>();
         public void SetIsOnWithoutNotify(bool value) => isOn = value;
         public void Press()
         {
             if (!isActiveAndEnabled || !IsInteractable()) return;
-            isOn = !isOn; onValueChanged.Invoke(isOn);
+            isOn = !isOn;
         }
     }
 
     public class LayoutGroup : UIBehaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
 }
 
 namespace UnityEngine

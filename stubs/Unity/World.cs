@@ -59,7 +59,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
     }
@@ -206,7 +205,7 @@ namespace UnityEngine
     }
 
     public class Collider : Component { public bool enabled = true, isTrigger; }
-    public class CapsuleCollider : Collider { public float radius = .5f, height = 2f; }
+    public class CapsuleCollider : Collider { public float radius = .5f; }
     public class BoxCollider : Collider
     {
         public Vector3 center, size = Vector3.one;
