@@ -614,14 +614,9 @@ public class Attack
         return hit;
     }
 
-    bool InReach(Character c, float range) => c && c != m_character && !c.IsDead() && BaseAI.IsEnemy(m_character, c) &&
-        Vector3.Distance(c.transform.position, m_character.transform.position) <= range + c.GetRadius() + m_character.GetRadius();
-
     void DoMeleeAttack()
     {
-        if (!InReach(m_target, m_attackRange))
-            m_target = Character.GetAllCharacters().Where(c => InReach(c, m_attackRange))
-                .OrderBy(c => Vector3.Distance(c.transform.position, m_character.transform.position)).FirstOrDefault();
+        if (!BaseAI.InReach(m_character, m_target, m_attackRange)) m_target = BaseAI.NearestEnemy(m_character, m_attackRange);
         if (m_target) { m_target.Damage(Hit(m_target)); m_character.GetSkills()?.RaiseSkill(m_weapon.m_shared.m_skillType); }
         else
         {
@@ -634,7 +629,7 @@ public class Attack
 
     void DoAreaAttack()
     {
-        foreach (var c in Character.GetAllCharacters().Where(c => InReach(c, m_attackRange)).ToArray()) c.Damage(Hit(c));
+        foreach (var c in Character.GetAllCharacters().Where(c => BaseAI.InReach(m_character, c, m_attackRange)).ToArray()) c.Damage(Hit(c));
         if (m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     }
 
@@ -751,6 +746,11 @@ public class BaseAI : MonoBehaviour
         var fb = b.IsTamed() ? Character.Faction.Players : b.m_faction;
         return fa != fb;
     }
+    /// <summary>A living enemy within reach of the character, measured between their edges.</summary>
+    internal static bool InReach(Character self, Character c, float reach) => c && !c.IsDead() && IsEnemy(self, c) &&
+        Vector3.Distance(c.transform.position, self.transform.position) <= reach + c.GetRadius() + self.GetRadius();
+    internal static Character NearestEnemy(Character self, float reach) => Character.GetAllCharacters().Where(c => InReach(self, c, reach))
+        .OrderBy(c => Vector3.Distance(c.transform.position, self.transform.position)).FirstOrDefault();
 }
 
 /// <summary>A creature strikes the nearest enemy within its reach every two seconds.</summary>
@@ -764,9 +764,7 @@ public class MonsterAI : BaseAI
         if (dt <= 0 || !(m_character is Humanoid self) || self.IsDead()) return;
         if ((m_attackTimer -= dt) > 0) return;
         var reach = self.GetCurrentWeapon().m_shared.m_attack?.m_attackRange ?? 2f;
-        var target = Character.GetAllCharacters().Where(c => c && !c.IsDead() && IsEnemy(self, c) &&
-                Vector3.Distance(c.transform.position, transform.position) <= reach + c.GetRadius() + self.GetRadius())
-            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        var target = NearestEnemy(self, reach);
         if (target && self.StartAttack(target, false)) m_attackTimer = m_attackInterval;
     }
 }

@@ -411,7 +411,7 @@ public class HitData
     public Vector3 m_point, m_dir;
     public ZDOID m_attacker;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public float GetTotalBlockableDamage() => m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce + m_damage.m_fire + m_damage.m_frost + m_damage.m_lightning + m_damage.m_poison + m_damage.m_spirit + m_damage.m_damage;
+    public float GetTotalBlockableDamage() => GetTotalDamage();
     public void SetAttacker(Character attacker) => m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
     public Character GetAttacker()
     {

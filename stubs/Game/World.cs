@@ -41,7 +41,7 @@ public class World
         m_name = name; m_seedName = seed; m_seed = seed.GetStableHashCode();
         m_uid = new System.Random().Next(1, int.MaxValue) * 1000L + new System.Random().Next(1, 1000);
     }
-    static string PathOf(string name) => Path.Combine(Utils.Folder("worlds_local"), name + ".fwl");
+    internal static string PathOf(string name) => Path.Combine(Utils.Folder("worlds_local"), name + ".fwl");
     public void SaveWorldFWLData(DateTime time) =>
         File.WriteAllLines(PathOf(m_name), new[] { "name=" + m_name, "seed=" + m_seedName, "uid=" + m_uid, "saved=" + time.ToString("o") });
     internal static World Load(string file)
@@ -56,9 +56,7 @@ public static class SaveSystem
     public static List<World> GetWorldList() => Directory.GetFiles(Utils.Folder("worlds_local"), "*.fwl").OrderBy(f => f).Select(World.Load).ToList();
     public static bool TryGetSaveByName(string name, SaveDataType dataType, out SaveWithBackups save)
     {
-        var folder = dataType == SaveDataType.World ? "worlds_local" : "characters_local";
-        var extension = dataType == SaveDataType.World ? ".fwl" : ".fch";
-        save = File.Exists(Path.Combine(Utils.Folder(folder), name + extension)) ? new SaveWithBackups { m_name = name } : null;
+        save = File.Exists(dataType == SaveDataType.World ? World.PathOf(name) : PlayerProfile.PathOf(name)) ? new SaveWithBackups { m_name = name } : null;
         return save != null;
     }
     public static void SetSaveNumber(uint number) { }
@@ -74,7 +72,7 @@ public class PlayerProfile
     long m_playerID = new System.Random().Next(1, int.MaxValue);
     byte[] m_playerData;
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto) { m_filename = filename; m_fileSource = fileSource; }
-    static string PathOf(string name) => Path.Combine(Utils.Folder("characters_local"), name + ".fch");
+    internal static string PathOf(string name) => Path.Combine(Utils.Folder("characters_local"), name + ".fch");
     public static bool HaveProfile(string name) => File.Exists(PathOf(name));
     internal static List<PlayerProfile> All() => Directory.GetFiles(Utils.Folder("characters_local"), "*.fch").OrderBy(f => f)
         .Select(f => new PlayerProfile(Path.GetFileNameWithoutExtension(f), FileHelpers.FileSource.Local)).Where(p => p.Load()).ToList();

@@ -388,7 +388,7 @@ namespace UnityEngine
         /// <summary>Ends the running program: every scene object is destroyed and time starts over. Loaded assets stay.</summary>
         public static void Reset()
         {
-            foreach (var g in All.Where(g => g && !g.asset && !g.transform.parent).ToArray()) DestroyNow(g);
+            foreach (var g in Scene()) DestroyNow(g);
             doomed.Clear(); timers.Clear(); frameEnd.Clear();
             Time.time = Time.unscaledTime = fixedClock = 0; Time.timeScale = 1; Time.frameCount = 0;
             Quitting = false; Quitted = null;
