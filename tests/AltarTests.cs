@@ -36,8 +36,7 @@ public class AltarTests : Trial
             Assert.Contains(c.name.Replace("(Clone)", ""), new[] { "Greyling", "Neck", "Boar" });
             Assert.InRange(Flat(c.transform.position, Altar.transform.position), 21f, 35.5f);
         });
-        Do("goto Greyling");
-        for (int i = 0; i < 8 && !Do("attack").Contains("dies"); i++) { }
+        Fight("Greyling");
         Assert.Contains("XP  2 / 3", Do("goto Bloodstone", "wait 1", "screen"));
     }
 

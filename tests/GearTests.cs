@@ -38,12 +38,6 @@ public class GearTests : Trial
         return Do("key Escape", "screen");
     }
 
-    Character WaitForCreature()
-    {
-        for (int i = 0; i < 60 && !Character.GetAllCharacters().Any(c => c && !c.IsPlayer()); i++) Do("wait 1");
-        return Character.GetAllCharacters().First(c => c && !c.IsPlayer());
-    }
-
     [Fact]
     public void TrialFoodNeverRunsOutAndAFourthFoodReplacesTheChosenOne()
     {

@@ -51,8 +51,7 @@ public class MenuTests : Trial
     {
         StartRun();
         Do("click CLAIM REWARD");
-        for (int i = 0; i < 40 && !Character.GetAllCharacters().Any(c => !c.IsPlayer()); i++) Do("wait 1");
-        var creature = Character.GetAllCharacters().First(c => !c.IsPlayer());
+        var creature = WaitForCreature();
         Do("goto " + creature.name.Replace("(Clone)", ""));
         string seen = "";
         for (int i = 0; i < 60 && !Viking.IsDead(); i++) seen += Do("wait 1");
@@ -68,7 +67,7 @@ public class MenuTests : Trial
     {
         StartRun();
         Do("click CLAIM REWARD", "wait 1", "key Escape", "click Skip biome");
-        for (int i = 0; i < 40 && Mod.Progress.Pending > 0; i++) Do("click CLAIM REWARD");
+        ClaimAll();
         Do("goto portal_wood", "wait 3");
         Assert.True(Mod.Active);
         Assert.Equal(1, Mod.Progress.BiomeStage);

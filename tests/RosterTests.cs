@@ -11,18 +11,6 @@ public class RosterTests : Trial
 
     string[] Live() => Do("creatures").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-    /// <summary>Attacks the nearest creature until it dies, resting when out of stamina.</summary>
-    string Fight(string name)
-    {
-        string said = Do("goto " + name);
-        for (int i = 0; i < 20 && !said.Contains(" dies."); i++)
-        {
-            said = Do("attack");
-            if (said.Contains("can't attack")) Do("wait 2", "goto " + name);
-        }
-        return said;
-    }
-
     [Fact]
     public void AKillLeavesABloodstoneWhosePickupRaisesTheRunXpAndEnoughXpDealsALevelHand()
     {

@@ -43,8 +43,7 @@ public class SaveTests : Trial
         if (food != null) Do("use " + food.m_dropPrefab.name);
         Do("wait 12");
         var creature = Character.GetAllCharacters().First(c => c && !c.IsPlayer()).name.Replace("(Clone)", "");
-        Do("goto " + creature);
-        for (int i = 0; i < 8 && !Do("attack").Contains("dies"); i++) { }
+        Fight(creature);
         // Away from its Bloodstone, which stays on the ground.
         Do("goto 512 497", "wait 2");
         long generation = Generation;

@@ -27,8 +27,24 @@ public abstract class Trial : IDisposable
     protected void StartRun(params string[] options) =>
         Do(new[] { "click Start Trials", "wait 5" }.Concat(options).Concat(new[] { "click START", "wait 1" }).ToArray());
 
-    /// <summary>Claims the starter card whose name holds the text.</summary>
-    protected void Claim(string card) => Do("click " + card, "click CLAIM REWARD", "wait 1");
+    /// <summary>Waits for the first creature to come and returns it.</summary>
+    protected Character WaitForCreature()
+    {
+        for (int i = 0; i < 60 && !Character.GetAllCharacters().Any(c => c && !c.IsPlayer()); i++) Do("wait 1");
+        return Character.GetAllCharacters().First(c => c && !c.IsPlayer());
+    }
+
+    /// <summary>Attacks the nearest creature until it dies, resting when out of stamina.</summary>
+    protected string Fight(string name)
+    {
+        string said = Do("goto " + name);
+        for (int i = 0; i < 20 && !said.Contains(" dies."); i++)
+        {
+            said = Do("attack");
+            if (said.Contains("can't attack")) Do("wait 2", "goto " + name);
+        }
+        return said;
+    }
 
     /// <summary>Takes every waiting reward: the first card, or the first gem or essence offered.</summary>
     protected string ClaimAll()
