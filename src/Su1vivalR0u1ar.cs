@@ -80,14 +80,16 @@ namespace OdinsTrials
             if (RunContinuation.Holding)
             {
                 RewardPicker.Hide();
-                if (action != null)
+                if (action != null && action.gameObject.activeSelf)
                 {
                     action.gameObject.SetActive(false);
+                    ___m_rebuildLayout = true;
                 }
 
-                if (skip != null)
+                if (skip != null && skip.gameObject.activeSelf)
                 {
                     skip.gameObject.SetActive(false);
+                    ___m_rebuildLayout = true;
                 }
 
                 ___m_firstMenuButton = continueButton;

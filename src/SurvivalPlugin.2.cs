@@ -262,7 +262,6 @@ sealed class SurvivalProgress
     if (Pending <= 0 || Choices.Length > 0) return;
     // A redeal keeps the boss-hand flag, so a reroll cannot turn a boss hand into a level hand.
     if (!preserveReward) BossHand = !Starter && BossRewards.Count > 0;
-    pool.Food.Clear();
     var hand = new List<int>();
     // Seeded from the run seed, the hand's level and the hand count, so the same state deals the
     // same hand and each reroll differs. Seed 100, Level 5, Pending 2 and Hands 4 give 32967.
