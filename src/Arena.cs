@@ -255,7 +255,7 @@ namespace OdinsTrials
             character.m_boss = true;
             LateBossRewards.Prepare(character);
             // The run tag and the non-persistent ZDO tie the boss to this run only.
-            zdo.Set("OdinsTrials.Creature", run);
+            zdo.Set(MeadowsWaves.Tag, run);
             zdo.Persistent = false;
             BaseAI ai = boss.GetComponent<BaseAI>();
             if (ai)

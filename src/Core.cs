@@ -359,7 +359,7 @@ namespace OdinsTrials
             var data = SurvivalPlugin.Data(___m_character);
             if (data == null) return true;
             var plugin = SurvivalPlugin.Instance;
-            if (data.GetString("OdinsTrials.Creature", "").Length == 0 && (!plugin || !plugin.IsEventTarget(___m_character))) return true;
+            if (data.GetString(MeadowsWaves.Tag, "").Length == 0 && (!plugin || !plugin.IsEventTarget(___m_character))) return true;
             __result = new List<KeyValuePair<GameObject, int>>();
             var trophy = data.GetPrefab() == "Eikthyr".GetStableHashCode() ? "TrophyEikthyr"
                 : data.GetPrefab() == "gd_king".GetStableHashCode() ? "TrophyTheElder"
@@ -513,7 +513,7 @@ namespace OdinsTrials
             var build = Techniques.Local;
             if (build == null || !build.Own(__instance) || __0 <= 0) return;
             // Rank 2, for example, divides the cost by 1.1.
-            __0 /= 1 + .05f * build.Rank(-11);
+            __0 /= 1 + .05f * build.Rank(Card.Endurance);
             // Paid records the final cost, scaled by Game.m_staminaRate, for the melee attack
             // being updated.
             if (NativeAttack.Paying != null) { NativeAttack.Swings.GetOrCreateValue(NativeAttack.Paying).Paid = __0 * Game.m_staminaRate; build.PaidMelee(); }

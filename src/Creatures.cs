@@ -148,7 +148,7 @@ namespace OdinsTrials
         internal static void CleanOrphans()
         {
             var valid = new System.Collections.Generic.HashSet<string>();
-            foreach (Player p in Player.GetAllPlayers()) { ZDO z = SurvivalPlugin.Data(p); if (z != null) valid.Add(z.GetString("OdinsTrials.Participating")); }
+            foreach (Player p in Player.GetAllPlayers()) { ZDO z = SurvivalPlugin.Data(p); if (z != null) valid.Add(z.GetString(SurvivalPlugin.PartyKey)); }
             var seen = new System.Collections.Generic.HashSet<ZDOID>();
             var expired = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ZDOID,string>>();
             foreach (Character c in Character.GetAllCharacters())

@@ -8,14 +8,14 @@ namespace OdinsTrials
     internal static class EarlyAxes
     {
         internal const string Weapon = "AxeEarly";
-        internal static bool IsGear(int id) => Card.IsAxeHead(id) || id == -1420;
-        internal static string Prefab(int id) => id == -1400 ? "AxeHead1" : id == -1401 ? "AxeHead2" : Weapon;
+        internal static bool IsGear(int id) => Card.IsAxeHead(id) || id == Card.EarlyAxesUpgrade;
+        internal static string Prefab(int id) => id == Card.AxeHead1 ? "AxeHead1" : id == Card.AxeHead2 ? "AxeHead2" : Weapon;
         internal static string Name(int id) => ArmorPieces.Name(Prefab(id));
         /// <summary>
         /// Picks the equipped copy first, then the highest quality.
         /// </summary>
         static ItemDrop.ItemData Owned(Inventory inv) => inv.GetAllItems().Where(i => Techniques.Prefab(i) == Weapon).OrderByDescending(i => i.m_equipped).ThenByDescending(i => i.m_quality).FirstOrDefault();
-        static int Other(int id) => id == -1400 ? -1401 : -1400;
+        static int Other(int id) => id == Card.AxeHead1 ? Card.AxeHead2 : Card.AxeHead1;
         static bool CanComplete(Inventory inv)
         {
             GameObject item = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Weapon) : null;
@@ -33,12 +33,12 @@ namespace OdinsTrials
             // A head is offered only if it is not yet collected and its prefab exists. The other
             // head must also be uncollected, or the inventory must have room for the finished axe,
             // since taking the second head hands over the axe at once.
-            foreach (int id in new[] { -1400, -1401 })
+            foreach (int id in new[] { Card.AxeHead1, Card.AxeHead2 })
                 if (progress.Rank(id) == 0 && ObjectDB.instance.GetItemPrefab(Prefab(id)) && (progress.Rank(Other(id)) == 0 || CanComplete(inv))) pool.Add(id);
         }
         internal static string Detail(Inventory inv, int id)
         {
-            if (id == -1420) return WeaponProgression.Detail(inv, id);
+            if (id == Card.EarlyAxesUpgrade) return WeaponProgression.Detail(inv, id);
             if (Card.IsAxeHead(id))
             {
                 bool complete = SurvivalPlugin.Instance.Progress.Rank(Other(id)) > 0;
@@ -49,7 +49,7 @@ namespace OdinsTrials
         }
         internal static bool Apply(Player player, int id)
         {
-            if (id == -1420) return WeaponProgression.Apply(player, id);
+            if (id == Card.EarlyAxesUpgrade) return WeaponProgression.Apply(player, id);
             SurvivalPlugin plugin = SurvivalPlugin.Instance;
             if (!plugin || !plugin.Active || plugin.Viking != player || !IsGear(id)) return false;
             Inventory inv = player.GetInventory();

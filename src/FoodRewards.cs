@@ -112,7 +112,7 @@ namespace OdinsTrials
                 item.m_dropPrefab = asset;
                 item.m_stack = 1;
                 foods.Add(new Player.Food {
-                    m_name = asset.name, m_item = item, m_time = 1200f,
+                    m_name = asset.name, m_item = item, m_time = TrialFood.Duration,
                     m_health = item.m_shared.m_food, m_stamina = item.m_shared.m_foodStamina,
                     m_eitr = item.m_shared.m_foodEitr
                 });
@@ -127,7 +127,7 @@ namespace OdinsTrials
             // Timers are set again after the update so each food keeps 1200 seconds, the 20
             // minutes Detail shows.
             foreach (Player.Food food in active)
-                food.m_time = 1200f;
+                food.m_time = TrialFood.Duration;
             TrialFood.FullStrength(player);
             return true;
         }

@@ -21,13 +21,13 @@ namespace OdinsTrials
             branch = Array.IndexOf(WeaponPlan.Gems, prefab);
             if (branch >= 0)
             {
-                card = -1500;
+                card = WeaponPlan.GemCard;
                 return true;
             }
             branch = Array.IndexOf(WeaponPlan.Essences, prefab);
             if (branch < 0)
                 return false;
-            card = -1501;
+            card = WeaponPlan.EssenceCard;
             return true;
         }
     }
@@ -53,7 +53,7 @@ namespace OdinsTrials
             // With no compatible weapon the material is kept and only a notice is shown.
             if (WeaponInfusions.Targets(player, card, branch).Count == 0)
             {
-                SurvivalPlugin.Notice("Keep this material until you have a compatible " + (card == -1500 ? "Ashlands" : "Nord") + " weapon.");
+                SurvivalPlugin.Notice("Keep this material until you have a compatible " + (card == WeaponPlan.GemCard ? "Ashlands" : "Nord") + " weapon.");
                 return false;
             }
             if (!Menu.instance)

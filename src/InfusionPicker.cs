@@ -123,7 +123,7 @@ namespace OdinsTrials
 			// Rounds up at three weapons per page, with at least one page: 7 targets give 3 pages.
 			// page is clamped in case the list shrank.
 			var pages = Mathf.Max(1, (targets.Count + 2) / 3); page = Mathf.Min(page, pages - 1);
-			SagaArt.Label(panel, template, "Title", step == 0 ? (card == -1500 ? "CHOOSE A GEM" : "CHOOSE ESSENCE") : step == 1 ? "WEAPON " + (page + 1) + " / " + pages : "CONFIRM", 24, new Vector2(220, 38), SagaArt.Point(836, 281), SagaArt.Cream, true);
+			SagaArt.Label(panel, template, "Title", step == 0 ? (card == WeaponPlan.GemCard ? "CHOOSE A GEM" : "CHOOSE ESSENCE") : step == 1 ? "WEAPON " + (page + 1) + " / " + pages : "CONFIRM", 24, new Vector2(220, 38), SagaArt.Point(836, 281), SagaArt.Cream, true);
 			SagaArt.Label(panel, template, "Flow", material == null ? "Stored in inventory · Right-click to use later"
 				: ArmorPieces.Name(Techniques.Prefab(material)) + " · Choose a weapon to infuse", 18, new Vector2(730, 26), SagaArt.Point(836, 314), SagaArt.Cream);
 			SagaArt.Label(panel, template, "Pause", ZNet.IsSinglePlayer ? "Game paused" : "Choose one reward", 20, new Vector2(190, 28), SagaArt.Point(841, 837), SagaArt.Cream);
@@ -133,7 +133,7 @@ namespace OdinsTrials
 				labels.Add(materials[i]); usable.Add(true);
 				// Copy is indexed by material position, so the gem card's Materials must have at
 				// most three entries, in this order.
-				copy.Add(card == -1500 ? new[] { "Blood damage grows with missing health.", "Native chain-lightning attacks.", "Poison and native immobilization." }[i]
+				copy.Add(card == WeaponPlan.GemCard ? new[] { "Blood damage grows with missing health.", "Native chain-lightning attacks.", "Poison and native immobilization." }[i]
 					: i == 0 ? "Native Thunderblood weapon branch." : "Native mixed frost-and-fire branch.");
 			}
 			// step 1 shows at most three weapons, from the current page.
@@ -148,7 +148,7 @@ namespace OdinsTrials
 			}
 			for (var i = 0; i < labels.Count; i++)
 			{
-				var slot = i; string fate = step == 0 ? (card == -1500 ? new[] { "Blood damage", "Chain lightning", "Poison + root" }[i] : i == 0 ? "Lightning + blood" : "Frost + fire") : "";
+				var slot = i; string fate = step == 0 ? (card == WeaponPlan.GemCard ? new[] { "Blood damage", "Chain lightning", "Poison + root" }[i] : i == 0 ? "Lightning + blood" : "Frost + fire") : "";
 				Image edge; var button = SagaArt.Card(panel, template, i, labels.Count, ArmorPieces.Name(labels[i]), usable[i] ? fate : "No eligible weapon", Icon(labels[i]), () => Select(slot), out edge);
 				SagaCards.Tooltip(button, ArmorPieces.Name(labels[i]), usable[i] ? copy[i] : "No eligible owned weapon for this branch.");
 				button.interactable = usable[i]; button.name = "Infusion card " + i; choices.Add(button); edges.Add(edge);

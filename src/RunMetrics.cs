@@ -65,7 +65,7 @@ internal static class RunMetrics {
             return result;
         }
         if (WeaponRewards.IsGear(id)) { result.Target = WeaponRewards.Prefab(id); result.Name = (WeaponRewards.IsUpgrade(id) ? "Upgraded " : "Received / evolved ") + ArmorPieces.Name(result.Target); return result; }
-        if (id == (-15)) { result.Name = "Added " + ArmorPieces.Name(TrialAmmo.Prefab); return result; }
+        if (id == Card.FireAmmo) { result.Name = "Added " + ArmorPieces.Name(TrialAmmo.Prefab); return result; }
         return null;
     }
     internal static void Claimed(Reward reward) {

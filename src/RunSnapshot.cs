@@ -66,7 +66,7 @@ internal static class RunSaveStore {
             var snap = JsonConvert.DeserializeObject<RunSnapshot>(env.Payload);
             // Any failed check or thrown exception yields null, never a partly valid snapshot.
             if (snap == null || snap.Schema != 1 || string.IsNullOrEmpty(snap.Run) || snap.Run != Identity() ||
-                snap.Progress == null || snap.Progress.BiomeStage < 0 || snap.Progress.BiomeStage > 7 ||
+                snap.Progress == null || snap.Progress.BiomeStage < 0 || snap.Progress.BiomeStage > ArenaStage.LastStage ||
                 snap.PlayerData == null || snap.PlayerData.Length == 0 || snap.WorldId == 0 || snap.PlayerId == 0 ||
                 string.IsNullOrEmpty(snap.Profile) || Path.GetFileName(snap.Profile) != snap.Profile ||
                 snap.WorldName == null || !snap.WorldName.StartsWith("OdinsTrials_", StringComparison.Ordinal) || (snap.Encounter == null && !snap.RewardingClear)) return null;
@@ -162,7 +162,7 @@ internal static class RunNativeState {
         GameObject g; try { g = UnityEngine.Object.Instantiate(prefab, RunSnapshot.Point(s.Position), RunSnapshot.RotationOf(s.Rotation)); } finally { MeadowsWaves.SpawningKind = oldKind; }
         var c = g.GetComponent<Character>(); var z = SurvivalPlugin.Data(c);
         if (z == null) throw new InvalidOperationException("Creature has no network state.");
-        z.Set("OdinsTrials.Creature", run); z.Set("OdinsTrials.MobKind", s.Kind); z.Persistent = false;
+        z.Set(MeadowsWaves.Tag, run); z.Set("OdinsTrials.MobKind", s.Kind); z.Persistent = false;
         c.SetLevel(s.Level); c.SetMaxHealth(s.MaxHealth); c.SetHealth(s.Health); c.m_boss = s.Boss; if (s.Boss) LateBossRewards.Prepare(c); Effects(c, s.Effects);
         var ai = g.GetComponent<BaseAI>(); if (ai) { ai.SetHuntPlayer(true); ai.Alert(); } return c;
     }
@@ -195,7 +195,7 @@ internal static class RunNativeState {
         // it.
         var objects = (Dictionary<ZDOID, ZDO>)HarmonyLib.AccessTools.Field(typeof(ZDOMan), "m_objectsByID").GetValue(ZDOMan.instance);
         foreach (var z in objects.Values.ToArray()) if (Nearby(z.GetPosition())) {
-            var prefab = ZNetScene.instance.GetPrefab(z.GetPrefab()); int supply = z.GetInt("OdinsTrials.SupplyChest");
+            var prefab = ZNetScene.instance.GetPrefab(z.GetPrefab()); int supply = z.GetInt(ArenaSupplies.ChestTag);
             // Keeps everything that is neither an item drop nor a supply chest of this stage.
             // Stage keys are stage*5+1 to stage*5+5; stage 2 uses 11 to 15.
             if ((!prefab || !prefab.GetComponent<ItemDrop>()) && (supply <= s.Progress.BiomeStage * 5 || supply > (s.Progress.BiomeStage + 1) * 5)) continue;
@@ -208,13 +208,13 @@ internal static class RunNativeState {
         foreach (var old in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)) {
             var z = old.GetComponent<ZNetView>();
             // The same key range, applied to chests already instantiated.
-            if (z && z.IsValid()) { int supply = z.GetZDO().GetInt("OdinsTrials.SupplyChest"); if (supply > s.Progress.BiomeStage * 5 && supply <= (s.Progress.BiomeStage + 1) * 5) ZNetScene.instance.Destroy(old.gameObject); }
+            if (z && z.IsValid()) { int supply = z.GetZDO().GetInt(ArenaSupplies.ChestTag); if (supply > s.Progress.BiomeStage * 5 && supply <= (s.Progress.BiomeStage + 1) * 5) ZNetScene.instance.Destroy(old.gameObject); }
         }
         foreach (var saved in s.Chests) {
             var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), RunSnapshot.Point(saved.Position), RunSnapshot.RotationOf(saved.Rotation));
             var container = chest.GetComponent<Container>(); var z = chest.GetComponent<ZNetView>();
             // Chests persist, unlike restored creatures.
-            z.GetZDO().Set("OdinsTrials.SupplyChest", saved.Key); z.GetZDO().Persistent = true;
+            z.GetZDO().Set(ArenaSupplies.ChestTag, saved.Key); z.GetZDO().Persistent = true;
             container.GetInventory().Load(new ZPackage(saved.Inventory));
             // The private Save writes the loaded inventory into the chest's network state.
             HarmonyLib.AccessTools.Method(typeof(Container), "Save").Invoke(container, null);

@@ -15,8 +15,8 @@ namespace OdinsTrials {
         internal static string Summary(SurvivalPlugin mod, int id) {
             // An infusion shows text only when it is the one currently due.
             if (WeaponPlan.IsInfusion(id)) return mod.Progress.DueInfusion == id ? "Use when ready" : "";
-            if (id >= 0 || id == -15) return "";
-            if (id == -14) return RestedReward.Minutes(mod.Progress.BiomeStage) + " min";
+            if (id >= 0 || id == Card.FireAmmo) return "";
+            if (id == Card.Rested) return RestedReward.Minutes(mod.Progress.BiomeStage) + " min";
             if (Card.IsAxeHead(id)) return "Complete the pair";
             int skill, values; bool upgrade;
             if (WeaponPlan.Decode(id, out skill, out values, out upgrade)) {

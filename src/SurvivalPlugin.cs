@@ -94,7 +94,7 @@ namespace OdinsTrials
             }
             // Arena starts have no altar, so ZDOID.None is sent. The difficulty must be chosen
             // first, and the picker opens only once the player has landed.
-            if (ArenaWorld.Here && ArenaFloor.Distance(viking.transform.position) <= 50f) {
+            if (ArenaWorld.Here && ArenaFloor.Distance(viking.transform.position) <= ArenaFloor.Half) {
                 if (!ArenaWorld.HasDifficulty) {
                     if (LandingReady)
                         DifficultyPicker.ShowInGame(this);
@@ -177,7 +177,7 @@ namespace OdinsTrials
             Origin = origin; Seconds = seconds; Boss = boss; Roster = roster;
             // In the arena the final warning fires when a boss ID arrives. At the altar it fires
             // at 600 seconds, and only once per stage.
-            if (!warnedFinal && (ArenaWorld.Here ? boss != ZDOID.None : seconds >= 600)) {
+            if (!warnedFinal && (ArenaWorld.Here ? boss != ZDOID.None : seconds >= SurvivalProgress.BossTime)) {
                 warnedFinal = true;
                 Notice(ArenaWorld.Here ? ArenaStage.BossName + " enters the arena!" : "Offer two deer trophies at Eikthyr's altar.");
             } else if (!ArenaWorld.Here && seconds >= 580 && seconds < 582 && !warnedFinal)
@@ -209,10 +209,10 @@ namespace OdinsTrials
         {
             if (!Active) return false;
             ZDO view = Data(c);
-            return view != null && (view.GetString("OdinsTrials.Creature", "") == Party ||
-                   (Seconds >= 600 && view.GetPrefab() == "Eikthyr".GetStableHashCode() &&
+            return view != null && (view.GetString(MeadowsWaves.Tag, "") == Party ||
+                   (Seconds >= SurvivalProgress.BossTime && view.GetPrefab() == "Eikthyr".GetStableHashCode() &&
                    (view.m_uid == Boss || (Boss == ZDOID.None && Altar != ZDOID.None &&
-                   view.GetZDOID("OdinsTrials.BossAltar") == Altar))));
+                   view.GetZDOID(MeadowsWaves.BossAltar) == Altar))));
         }
 
         internal void EnemyDied(Character monster, HitData last)
@@ -224,7 +224,7 @@ namespace OdinsTrials
             // A northern boss death is fully handled there and sends nothing further.
             if (Session.AdvanceNorthernBoss(monster))
                 return;
-            string group = data.GetString("OdinsTrials.Creature", "");
+            string group = data.GetString(MeadowsWaves.Tag, "");
             if (group.Length > 0) {
                 Player killer = last == null ? null : last.GetAttacker() as Player;
                 // Only melee axe kills by a player count toward technique kill notices.
@@ -234,9 +234,9 @@ namespace OdinsTrials
                     q.Write(group); q.Write(data.m_uid);
                     q.Write(monster.transform.position); });
             } else if (data.GetPrefab() == "Eikthyr".GetStableHashCode() &&
-                       data.GetZDOID("OdinsTrials.BossAltar") != ZDOID.None)
+                       data.GetZDOID(MeadowsWaves.BossAltar) != ZDOID.None)
                 Session.Send("altarDeath", q => {
-                    q.Write(data.m_uid); q.Write(data.GetZDOID("OdinsTrials.BossAltar"));
+                    q.Write(data.m_uid); q.Write(data.GetZDOID(MeadowsWaves.BossAltar));
                     q.Write(monster.transform.position); });
         }
 
@@ -457,7 +457,7 @@ namespace OdinsTrials
             }
             // At the altar after 600 seconds, characters are scanned once per second until the
             // boss is known. The first matching boss is reported.
-            if (!ArenaWorld.Here && !RewardingClear && Seconds >= 600 && Boss == ZDOID.None &&
+            if (!ArenaWorld.Here && !RewardingClear && Seconds >= SurvivalProgress.BossTime && Boss == ZDOID.None &&
                 Time.unscaledTime >= scan) {
                 scan = Time.unscaledTime + 1f;
                 foreach (Character c in Character.GetAllCharacters())
@@ -550,10 +550,10 @@ namespace OdinsTrials
             // If any apply step fails, no reward is taken. The hand is redealt against the current
             // equipment and saved instead.
             if (!Combat.Eligible(id) || (WeaponRewards.IsGear(id) && !WeaponRewards.Apply(Viking, id)) ||
-                (id == -10 && !Combat.Rearm()) ||
+                (id == Card.Arrows && !Combat.Rearm()) ||
                 (FoodRewards.IsFood(id) && !FoodRewards.Apply(Viking, id)) ||
-                (id == -14 && !RestedReward.Apply(Viking, Progress.BiomeStage)) ||
-                (id == -15 && !TrialAmmo.Upgrade(Viking))) {
+                (id == Card.Rested && !RestedReward.Apply(Viking, Progress.BiomeStage)) ||
+                (id == Card.FireAmmo && !TrialAmmo.Upgrade(Viking))) {
                 Progress.Choices = new int[] { };
                 Progress.Redeal(Combat.Pool());
                 SaveRun();
@@ -622,7 +622,7 @@ namespace OdinsTrials
             }
             SaveRun();
             RunContinuation.Request();
-            Notice(result ?? ((Card.IsAxeHead(id) && Progress.Rank(-1400) > 0 && Progress.Rank(-1401) > 0)
+            Notice(result ?? ((Card.IsAxeHead(id) && Progress.Rank(Card.AxeHead1) > 0 && Progress.Rank(Card.AxeHead2) > 0)
                 ? "Both axe heads collected — Early Axes added to your inventory!" : ChoiceName(id)));
             return true;
         }

@@ -68,7 +68,7 @@ static class Card
     || id <= -700 && id >= -705 || id <= -720 && id >= -725
     || id <= -800 && id >= -802 || id <= -820 && id >= -822
     || id <= -1000 && id >= -1228 && ((-id - 1000) % 100 < 9 || (-id - 1000) % 100 >= 20 && (-id - 1000) % 100 < 29)
-    || id <= -1320 && id >= -1327 || id <= -1 && id >= Guard
+    || id <= -1320 && id >= -1327 || id <= Retrieval && id >= Guard
     || id == -102 || id == -112 || id <= -200 && id >= -219 || id <= -600 && id >= -619;
   // Resources and action cards may recur; one-time acquisitions never return.
   internal static bool IsRepeatable(int id) => id >= 0 || id <= Endurance || id == Arrows;
@@ -110,7 +110,7 @@ sealed class SurvivalProgress
   /// StageStartLevel 10 and RewardLevel 15 make -1500 due at stage 6 and -1501 beyond it.
   /// </summary>
   internal int DueInfusion => Starter || BossHand || BiomeStage < 6 || (InfusionMilestones & 1 << BiomeStage) != 0 ||
-    RewardLevel - StageStartLevel < 5 ? 0 : BiomeStage == 6 ? -1500 : -1501;
+    RewardLevel - StageStartLevel < 5 ? 0 : BiomeStage == 6 ? WeaponPlan.GemCard : WeaponPlan.EssenceCard;
   /// <summary>
   /// Accepts biomes 0 to 7, each at most once per run, and every accepted biome queues one extra
   /// pending hand.
@@ -138,7 +138,7 @@ sealed class SurvivalProgress
   /// A stage yields at most 15 levels. With StageStartLevel 10 and Level 22, 3 remain, and a Level
   /// below the start counts as none gained.
   /// </summary>
-  internal int StageLevelsRemaining => Math.Max(0, 15 - Math.Max(0, Level - StageStartLevel));
+  internal int StageLevelsRemaining => Math.Max(0, StageExperience.TargetLevels - Math.Max(0, Level - StageStartLevel));
 
   /// <summary>
   /// Grants every level the stage still owes as pending hands and drops partial experience. With

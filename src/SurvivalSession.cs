@@ -69,7 +69,7 @@ namespace OdinsTrials
             {
                 if (!creature || creature is Player || creature.IsDead()) continue;
                 ZDO data = SurvivalPlugin.Data(creature);
-                if (data != null && data.GetString("OdinsTrials.Creature", "") == run
+                if (data != null && data.GetString(MeadowsWaves.Tag, "") == run
                     && !mobs.ContainsKey(data.m_uid))
                     saved.Creatures.Add(RunNativeState.Creature(creature, -1,
                         data.GetInt("OdinsTrials.MobKind", -1), data.m_uid == boss && !bossDefeated));
@@ -140,7 +140,7 @@ namespace OdinsTrials
         /// Altar runs become boss-ready after 600 s, and arena runs once every roster entry is
         /// killed.
         /// </summary>
-        internal bool BossReady { get { return Encounter == null ? age >= 600f : Encounter.Complete; } }
+        internal bool BossReady { get { return Encounter == null ? age >= SurvivalProgress.BossTime : Encounter.Complete; } }
 
         internal void SyncStatistics(string outcome = null)
         {
@@ -165,7 +165,7 @@ namespace OdinsTrials
         /// <summary>
         /// altar None marks an arena run. Stage 7 is the last, so there is no next arena after it.
         /// </summary>
-        internal bool CanEnterNext { get { return run != null && altar == ZDOID.None && biomeStage < 7 && bossDefeated; } }
+        internal bool CanEnterNext { get { return run != null && altar == ZDOID.None && biomeStage < ArenaStage.LastStage && bossDefeated; } }
 
         internal bool CanSkipBoss { get { return Ready && ZNet.IsSinglePlayer && ArenaWorld.Here &&
             mod.Active && !mod.RewardingClear && !ArenaStage.Transferring && run != null && altar == ZDOID.None && !bossDefeated &&
@@ -185,7 +185,7 @@ namespace OdinsTrials
             boss = ZDOID.None;
             mobs.Clear(); tickets.Clear(); essence.Drops.Clear();
             mod.GrantRemainingStageLevels();
-            if (biomeStage < 7)
+            if (biomeStage < ArenaStage.LastStage)
             {
                 ArenaStage.OpenPortal();
                 Broadcast();
@@ -252,7 +252,7 @@ namespace OdinsTrials
             // A notice counts only if the sender owns the target and the target belongs to the
             // sender's party. A missing ZDO still allows an axe kill but not a stagger.
             if (data != null && (data.GetOwner() != sender ||
-                data.GetString("OdinsTrials.Creature", "") != group)) return;
+                data.GetString(MeadowsWaves.Tag, "") != group)) return;
             if (type == "axe") mod.Combat.AxeKill(target);
             else if (type == "stagger" && data != null) mod.Combat.Staggered(target);
         }
@@ -330,7 +330,7 @@ namespace OdinsTrials
             if (action == "altarDeath")
             {
                 ZDOID who = p.ReadZDOID(), pad = p.ReadZDOID();
-                if (run == null || age < 600f || pad != altar) return;
+                if (run == null || age < SurvivalProgress.BossTime || pad != altar) return;
                 ZDO data = ZDOMan.instance.GetZDO(who);
                 // The first eligible Eikthyr reported by its owner within 120 m of origin becomes
                 // the boss. Later reports only count if they name that boss.
@@ -380,7 +380,7 @@ namespace OdinsTrials
                         // An arena start needs single player and being within 50 m of the floor,
                         // and it uses the floor center as origin.
                         bool arenaStart = altarId == ZDOID.None && ArenaWorld.Here && ZNet.IsSinglePlayer &&
-                            ArenaFloor.Distance(playerPos) <= 50f;
+                            ArenaFloor.Distance(playerPos) <= ArenaFloor.Half;
                         Vector3 padPos;
                         if (arenaStart) padPos = ArenaFloor.Center;
                         else if (altarId == ZDOID.None || !IsAltar(altarId, playerPos, out padPos) ||
@@ -451,7 +451,7 @@ namespace OdinsTrials
                         }
                     }
                 }
-                else if (action == "boss" && age >= 600f && boss == ZDOID.None)
+                else if (action == "boss" && age >= SurvivalProgress.BossTime && boss == ZDOID.None)
                 {
                     ZDOID who = p.ReadZDOID(); ZDO data = ZDOMan.instance.GetZDO(who);
                     if (EligibleBoss(data) && (data.GetPosition() - origin).sqrMagnitude < 120f * 120f)
@@ -463,7 +463,7 @@ namespace OdinsTrials
         bool EligibleBoss(ZDO data)
         {
             return altar != ZDOID.None && data != null && data.GetPrefab() == "Eikthyr".GetStableHashCode()
-                && data.GetZDOID("OdinsTrials.BossAltar") == altar;
+                && data.GetZDOID(MeadowsWaves.BossAltar) == altar;
         }
 
         void Client(long sender, ZPackage p)
@@ -546,7 +546,7 @@ namespace OdinsTrials
             foreach (Character c in Character.GetAllCharacters().Where(x => x && !(x is Player) && !x.IsTamed()).ToArray())
             {
                 ZDO data = SurvivalPlugin.Data(c);
-                if (data != null && data.GetString("OdinsTrials.Creature", "") == run && data.m_uid != boss
+                if (data != null && data.GetString(MeadowsWaves.Tag, "") == run && data.m_uid != boss
                     && !mobs.ContainsKey(data.m_uid)) MeadowsWaves.Remove(data.m_uid, run);
             }
         }
@@ -566,9 +566,9 @@ namespace OdinsTrials
                 ZDO data = SurvivalPlugin.Data(c);
                 // Only ZDOs owned by this peer can be tagged. Tagged creatures are made
                 // non-persistent and set to hunt players.
-                if (data != null && data.IsOwner() && data.GetString("OdinsTrials.Creature", "") == "")
+                if (data != null && data.IsOwner() && data.GetString(MeadowsWaves.Tag, "") == "")
                 {
-                    data.Set("OdinsTrials.Creature", run); data.Persistent = false;
+                    data.Set(MeadowsWaves.Tag, run); data.Persistent = false;
                     BaseAI ai = c.GetComponent<BaseAI>();
                     if (ai) { ai.SetHuntPlayer(true); ai.Alert(); }
                 }
@@ -589,9 +589,9 @@ namespace OdinsTrials
                 foreach (Member rewarded in members.Values) rewarded.BossRewards |= 1 << biomeStage;
                 // An arena boss below the final stage grants its 12 essence directly and opens the
                 // portal. No Final drop is made, so the run continues.
-                if (ArenaWorld.Here && altar == ZDOID.None && biomeStage < 7)
+                if (ArenaWorld.Here && altar == ZDOID.None && biomeStage < ArenaStage.LastStage)
                 {
-                    foreach (Member bonus in members.Values) bonus.Xp += 12;
+                    foreach (Member bonus in members.Values) bonus.Xp += StageExperience.BossXp;
                     ArenaStage.OpenPortal(); Broadcast();
                     SurvivalPlugin.Notice(ArenaStage.BossName + " defeated! Collect the trophy, then enter the " + ArenaStage.NextName + " portal.");
                     return;
@@ -599,13 +599,13 @@ namespace OdinsTrials
                 if (ArenaWorld.Here) position.y = ArenaFloor.Elevation;
                 if (ArenaWorld.Here && biomeStage == 7) position = MountainRewards.Point(position);
                 // The Final drop ends the run for everyone present once it is picked up.
-                essence.Add(target, position, 12, age, true); Broadcast();
+                essence.Add(target, position, StageExperience.BossXp, age, true); Broadcast();
                 return;
             }
             Mob m;
             // A kill counts only for a tracked mob, reported by its current or last known owner
             // and tagged with this run.
-            if (!mobs.TryGetValue(target, out m) || (data == null ? m.LastOwner : data.GetOwner()) != sender || (data != null && data.GetString("OdinsTrials.Creature", "") != run)) return;
+            if (!mobs.TryGetValue(target, out m) || (data == null ? m.LastOwner : data.GetOwner()) != sender || (data != null && data.GetString(MeadowsWaves.Tag, "") != run)) return;
             // If the roster refuses the kill, nothing is removed or dropped.
             if (Encounter != null && !Encounter.Kill(m.Slot)) return;
             mobs.Remove(target); SyncStatistics();
@@ -711,7 +711,7 @@ namespace OdinsTrials
             if (Encounter != null) { SpawnEncounter(spawner); return; }
             // Wave mode never issues packs at 600 s or later, because that is when the altar boss
             // becomes eligible.
-            if (age >= 600f || age < nextPack || WavePlan.Rest(age)) return;
+            if (age >= SurvivalProgress.BossTime || age < nextPack || WavePlan.Rest(age)) return;
 
             int stage = WavePlan.Stage(age);
             // The stage cap gets 2 extra per connected member beyond the first, up to 3 extra
@@ -774,7 +774,7 @@ namespace OdinsTrials
             }
             Character[] live = Character.GetAllCharacters().Where(c => c && !(c is Player) && !c.IsDead() &&
                 !c.IsTamed() && InArena(c.transform.position) && SurvivalPlugin.Data(c) != null &&
-                SurvivalPlugin.Data(c).GetString("OdinsTrials.Creature", "") == run && SurvivalPlugin.Data(c).m_uid != boss &&
+                SurvivalPlugin.Data(c).GetString(MeadowsWaves.Tag, "") == run && SurvivalPlugin.Data(c).m_uid != boss &&
                 !mobs.ContainsKey(SurvivalPlugin.Data(c).m_uid)).ToArray();
             // Untracked run creatures, such as summons, count toward the director's load, with
             // each counted at level 1 or higher.

@@ -31,32 +31,32 @@ namespace OdinsTrials
             WeaponPlan.IsInfusion(id) ? WeaponInfusions.Name(id) :
             WeaponRewards.IsGear(id) ? WeaponRewards.Name(id) :
             FoodRewards.IsFood(id) ? "Food pack" :
-            id==-1?"Spear retrieval":id==-2?"Focused volley":id==-3?"Club follow-through":id==-4?"Axe momentum":
-            id==-5?"Knife escape":id==-6?"Shield counter":id==-7?"Tower brace":id==-8?"Leather footing":id==-9?"Rag sidestep":
-            id==-10?"10 wood arrows":id==-15?ArmorPieces.Name(TrialAmmo.Prefab):id==-14?"Rested":id==-11?"Endurance":id==-12?"Evasion":id==-13?"Steady guard":
+            id==Card.Retrieval?"Spear retrieval":id==Card.Focus?"Focused volley":id==Card.FollowThrough?"Club follow-through":id==Card.Cleave?"Axe momentum":
+            id==Card.Leap?"Knife escape":id==Card.Counter?"Shield counter":id==Card.Brace?"Tower brace":id==Card.Leather?"Leather footing":id==Card.Sidestep?"Rag sidestep":
+            id==Card.Arrows?"10 wood arrows":id==Card.FireAmmo?ArmorPieces.Name(TrialAmmo.Prefab):id==Card.Rested?"Rested":id==Card.Endurance?"Endurance":id==Card.Evasion?"Evasion":id==Card.Guard?"Steady guard":
             "+5 "+(id==11?"Fist":((Skills.SkillType)id).ToString());
         internal string Detail(int id)
         {
             if (WeaponPlan.IsInfusion(id)) return WeaponInfusions.Detail(id);
             if (WeaponRewards.IsGear(id)) return WeaponRewards.Detail(Player.GetInventory(), id);
             if (FoodRewards.IsFood(id)) return FoodRewards.Detail(id);
-            if (id==-10) return "Add 10 ordinary wood arrows to your inventory now.";
-            if (id==-15) return "Add "+ArmorPieces.Name(TrialAmmo.Prefab)+" to your inventory. All previous arrow types stay available; select whichever type you want. Bow shots do not consume ammo during Survival. Native damage and effects are unchanged.";
-            if (id==-14) return "Gain the native Rested bonus for "+RestedReward.Minutes(mod.Progress.BiomeStage)+" minutes. Improves health and stamina recovery. Offered again with under 2 minutes remaining.";
+            if (id==Card.Arrows) return "Add 10 ordinary wood arrows to your inventory now.";
+            if (id==Card.FireAmmo) return "Add "+ArmorPieces.Name(TrialAmmo.Prefab)+" to your inventory. All previous arrow types stay available; select whichever type you want. Bow shots do not consume ammo during Survival. Native damage and effects are unchanged.";
+            if (id==Card.Rested) return "Gain the native Rested bonus for "+RestedReward.Minutes(mod.Progress.BiomeStage)+" minutes. Improves health and stamina recovery. Offered again with under 2 minutes remaining.";
             // Example for Endurance: at rank 0 the offer shows 100/1.05, about 95%. At rank 1 it
             // shows 100/1.10, about 91%.
-            string text = id==-1 ? "Hit a trial foe with a thrown spear. Pick up that spear in 6s to regain 6 stamina."
-                : id==-2 ? "Every third fully drawn bow hit on the same trial foe deals 20% more pierce damage."
-                : id==-3 ? "Use your club or mace on a trial foe you just staggered to regain 5 stamina. Once per stagger."
-                : id==-4 ? "An axe kill refunds 25% of your next axe swing's stamina on hitting another trial foe within 3s."
-                : id==-5 ? "Land a knife secondary hit. Your next dodge within 3s costs 30% less stamina."
-                : id==-6 ? "Parry a trial foe with a wood shield. Your next melee attack within 3s costs 25% less stamina."
-                : id==-7 ? "Block two trial hits with a wood tower shield within 5s to recover 5 stamina. Cooldown 5s."
-                : id==-8 ? "Block a trial hit in a leather tunic and trousers for 15% less incoming stagger for 3s."
-                : id==-9 ? "Evade a trial hit wearing rag clothing to regain 3 stamina. Once per roll."
-                : id==-11 ? "Stamina costs become "+Mathf.RoundToInt(100/(1+.05f*(Rank(id)+1)))+"% of normal."
-                : id==-12 ? "Evading a trial hit restores "+(Rank(id)+1)+" stamina. Once per roll."
-                : id==-13 ? "Successfully blocking a trial hit restores "+(Rank(id)+1)+" stamina."
+            string text = id==Card.Retrieval ? "Hit a trial foe with a thrown spear. Pick up that spear in 6s to regain 6 stamina."
+                : id==Card.Focus ? "Every third fully drawn bow hit on the same trial foe deals 20% more pierce damage."
+                : id==Card.FollowThrough ? "Use your club or mace on a trial foe you just staggered to regain 5 stamina. Once per stagger."
+                : id==Card.Cleave ? "An axe kill refunds 25% of your next axe swing's stamina on hitting another trial foe within 3s."
+                : id==Card.Leap ? "Land a knife secondary hit. Your next dodge within 3s costs 30% less stamina."
+                : id==Card.Counter ? "Parry a trial foe with a wood shield. Your next melee attack within 3s costs 25% less stamina."
+                : id==Card.Brace ? "Block two trial hits with a wood tower shield within 5s to recover 5 stamina. Cooldown 5s."
+                : id==Card.Leather ? "Block a trial hit in a leather tunic and trousers for 15% less incoming stagger for 3s."
+                : id==Card.Sidestep ? "Evade a trial hit wearing rag clothing to regain 3 stamina. Once per roll."
+                : id==Card.Endurance ? "Stamina costs become "+Mathf.RoundToInt(100/(1+.05f*(Rank(id)+1)))+"% of normal."
+                : id==Card.Evasion ? "Evading a trial hit restores "+(Rank(id)+1)+" stamina. Once per roll."
+                : id==Card.Guard ? "Successfully blocking a trial hit restores "+(Rank(id)+1)+" stamina."
                 : "Effective "+(id==11?"Fist":((SkillType)id).ToString())+" level becomes "+Mathf.Min(100,Player.GetSkills().GetSkillLevel((SkillType)id)+5)+".";
             return text+"  |  Rank "+(Rank(id)+1)+" for this run";
         }
@@ -72,7 +72,7 @@ namespace OdinsTrials
             var pool=new HandPool();
             WeaponRewards.Add(Player.GetInventory(), pool.Gear);
             WeaponInfusions.Add(Player,pool.Special);
-            if(RestedReward.Eligible(Player))pool.Special.Add(-14);
+            if(RestedReward.Eligible(Player))pool.Special.Add(Card.Rested);
             var inv=Player.GetInventory().GetAllItems();
             var equipped=Player.GetCurrentWeapon();if(equipped!=null&&Usable(equipped))pool.Equipped.Add((int)equipped.m_shared.m_skillType);
             var ammoTools=inv.Where(i=>i.m_shared.m_itemType==ItemDrop.ItemData.ItemType.Ammo).ToList();
@@ -89,7 +89,7 @@ namespace OdinsTrials
             if(!Player.GetCurrentWeapon().IsRealWeapon()) AddSkill(pool.Weapons,Skills.SkillType.Unarmed);
             foreach(var skill in new SkillType[] {SkillType.Run,SkillType.Jump})
                 AddSkill(pool.Defense,skill);
-            if(TrialAmmo.CanUpgrade(Player)) Add(pool.Special,-15);
+            if(TrialAmmo.CanUpgrade(Player)) Add(pool.Special,Card.FireAmmo);
             return pool;
         }
         private void AddSkill(List<int> list,SkillType skill)
@@ -114,7 +114,7 @@ namespace OdinsTrials
         internal bool Rearm()=>CanRearm()&&Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"),10);
         internal void SpearDrop(ZDOID id)
         {
-            if(Rank(-1)==0)return;
+            if(Rank(Card.Retrieval)==0)return;
             // Expired entries are pruned on each drop so the map cannot grow without bound.
             foreach(var stale in spears.Where(x=>x.Value<Time.time).Select(x=>x.Key).ToArray())spears.Remove(stale);
             spears[id]=Time.time+6f;
@@ -123,13 +123,13 @@ namespace OdinsTrials
         /// The entry is removed before the time check, so a late pickup pays nothing and a spear
         /// never pays twice.
         /// </summary>
-        internal void PickedUp(ZDOID id) { if(Rank(-1)>0 && spears.TryGetValue(id,out float t) && spears.Remove(id) && Time.time<=t) Player.AddStamina(6f); }
+        internal void PickedUp(ZDOID id) { if(Rank(Card.Retrieval)>0 && spears.TryGetValue(id,out float t) && spears.Remove(id) && Time.time<=t) Player.AddStamina(6f); }
         internal void ArrowHit(Character c,HitData hit,bool full)
         {
             // Any arrow hit on a different character restarts the count, even a partial draw or a
             // non-trial target. The count follows the last character hit.
             var id=c.GetZDOID();if(id!=focusTarget){focused=0;focusTarget=id;}
-            if(!full||!Target(c)||Rank(-2)==0)return;
+            if(!full||!Target(c)||Rank(Card.Focus)==0)return;
             // The third qualifying hit multiplies pierce by 1.2 (30 becomes 36) and the count
             // starts over.
             if(++focused==3){hit.m_damage.m_pierce*=1.2f;focused=0;}
@@ -140,18 +140,18 @@ namespace OdinsTrials
             victim=axeVictim;
             // Reading the window also closes it, whether or not it was open. One kill funds at
             // most one swing.
-            bool value=Rank(-4)>0&&axeUntil>=Time.time;
+            bool value=Rank(Card.Cleave)>0&&axeUntil>=Time.time;
             axeUntil=-1;
             return value;
         }
         internal void MeleeHit(Character c,NativeAttack.Swing swing)
         {
             ZDOID id=c.GetZDOID();
-            if(ForestWeapons.IsKnife(swing.Weapon)&&swing.Secondary&&Rank(-5)>0)leapUntil=Time.time+3f;
+            if(ForestWeapons.IsKnife(swing.Weapon)&&swing.Secondary&&Rank(Card.Leap)>0)leapUntil=Time.time+3f;
             // Needs a stagger recorded within 4s that is still in progress. Clearing staggerUntil
             // limits it to one refund per stagger.
-            if(ForestWeapons.IsClub(swing.Weapon)&&Rank(-3)>0&&id==staggerTarget&&Time.time<=staggerUntil&&c.IsStaggering()){Player.AddStamina(5f);staggerUntil=-1;}
-            if(!ForestWeapons.IsAxe(swing.Weapon)||Rank(-4)==0)return;
+            if(ForestWeapons.IsClub(swing.Weapon)&&Rank(Card.FollowThrough)>0&&id==staggerTarget&&Time.time<=staggerUntil&&c.IsStaggering()){Player.AddStamina(5f);staggerUntil=-1;}
+            if(!ForestWeapons.IsAxe(swing.Weapon)||Rank(Card.Cleave)==0)return;
             // Pays only when the hit lands on a foe other than the one killed. Example: a swing
             // that cost 20 stamina returns 5. Clearing the flag stops further hits of the same
             // swing from paying again.
@@ -164,7 +164,7 @@ namespace OdinsTrials
         // single axe-hit refund for three seconds.
         internal void AxeKill(ZDOID target)
         {
-            if(Rank(-4)==0)return;
+            if(Rank(Card.Cleave)==0)return;
             // The kill counts only within 5s of an axe hit on that foe. Removing the entry means
             // one death reserves the refund only once.
             if(!axeHits.TryGetValue(target,out float time)||!axeHits.Remove(target)||time<Time.time)return;
@@ -175,35 +175,35 @@ namespace OdinsTrials
             if(parry) {
                 // A parry marks the attacker as staggered, which lets a club follow-through pay.
                 Staggered(attacker.GetZDOID());
-                if(left=="ShieldWood"&&Rank(-6)>0)counterUntil=Time.time+3;
+                if(left=="ShieldWood"&&Rank(Card.Counter)>0)counterUntil=Time.time+3;
             }
             // Blocks during the 5s cooldown are ignored entirely, so they cannot start a new pair.
             // A payout resets firstBlock, so the next refund needs two fresh blocks.
-            if(left=="ShieldWoodTower"&&Rank(-7)>0&&Time.time>=braceReady) {
+            if(left=="ShieldWoodTower"&&Rank(Card.Brace)>0&&Time.time>=braceReady) {
                 if(Time.time-firstBlock<=5f) {
                     Player.AddStamina(5f);braceReady=Time.time+5f;
                     firstBlock=-100;
                 } else firstBlock=Time.time;
             }
-            if(Rank(-8)>0&&Leather)leatherUntil=Time.time+3;
+            if(Rank(Card.Leather)>0&&Leather)leatherUntil=Time.time+3;
             // The current rank is paid out. Detail shows Rank+1 because it describes the rank
             // being offered.
-            if(Rank(-13)>0)Player.AddStamina(Rank(-13));
+            if(Rank(Card.Guard)>0)Player.AddStamina(Rank(Card.Guard));
         }
         /// <summary>
         /// The armour must still be worn when the stagger is scaled. The value 0.85 means 15% less
         /// stagger.
         /// </summary>
-        internal float StaggerScale => Rank(-8)>0 && leatherUntil>=Time.time && Leather ? .85f : 1;
-        internal bool CounterReady => Rank(-6)>0 && counterUntil>=Time.time;
+        internal float StaggerScale => Rank(Card.Leather)>0 && leatherUntil>=Time.time && Leather ? .85f : 1;
+        internal bool CounterReady => Rank(Card.Counter)>0 && counterUntil>=Time.time;
         internal void PaidMelee() => counterUntil=-1;
-        internal bool LeapReady => Rank(-5)>0 && leapUntil>=Time.time;
+        internal bool LeapReady => Rank(Card.Leap)>0 && leapUntil>=Time.time;
         internal void BeganRoll() {leapUntil=-1;rollRewarded=false;}
         internal void Evaded() {
             // The flag is reset only by BeganRoll, so several evaded hits in one roll pay once.
             if(rollRewarded) return;rollRewarded=true;
             // Example: Evasion at rank 2 while wearing rags restores 5 stamina.
-            int bonus=Rank(-12)+(Rank(-9)>0&&Rag?3:0);
+            int bonus=Rank(Card.Evasion)+(Rank(Card.Sidestep)>0&&Rag?3:0);
             if(bonus>0)Player.AddStamina(bonus);
         }
         internal static void NotifyKill(SurvivalPlugin mod,Player player,string group,ZDOID victim){mod.Session.CombatNotice(player,group,victim,"axe");}
@@ -218,7 +218,7 @@ namespace OdinsTrials
             if(ArenaWorld.Here)return true;
             var da=SurvivalPlugin.Data(a);var db=SurvivalPlugin.Data(b);
             // Outside the arena, both creatures need the same non-empty trial tag.
-            return da!=null&&db!=null&&da.GetString("OdinsTrials.Creature","")!=""&&da.GetString("OdinsTrials.Creature","")==db.GetString("OdinsTrials.Creature","");
+            return da!=null&&db!=null&&da.GetString(MeadowsWaves.Tag,"")!=""&&da.GetString(MeadowsWaves.Tag,"")==db.GetString(MeadowsWaves.Tag,"");
         }
     }
     [HarmonyLib.HarmonyPatch(typeof(BaseAI),nameof(BaseAI.IsEnemy),new Type[]{typeof(Character),typeof(Character)})]

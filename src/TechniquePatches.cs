@@ -109,7 +109,7 @@ internal static class WeaponImpact
 
 /// <summary>
 /// When the striking spear drops as an item during OnHit, its network id is reported. This needs
-/// the same item instance and a nonzero Rank(-1).
+/// the same item instance and a nonzero Rank(Card.Retrieval).
 /// </summary>
 [HarmonyPatch(typeof(ItemDrop), "DropItem", typeof(ItemDrop.ItemData), typeof(int), typeof(Vector3), typeof(Quaternion))]
 internal static class SpearLanded
@@ -118,7 +118,7 @@ internal static class SpearLanded
     {
         NativeAttack.Shot flying = NativeAttack.Flying;
         if (flying == null || !flying.Spear || !flying.Hit || flying.Build != Techniques.Local ||
-            flying.Build.Rank(-1) == 0 || !ReferenceEquals(flying.Item, __0) || !__result) return;
+            flying.Build.Rank(Card.Retrieval) == 0 || !ReferenceEquals(flying.Item, __0) || !__result) return;
         ZNetView view = __result.GetComponent<ZNetView>();
         if (view && view.IsValid()) flying.Build.SpearDrop(view.GetZDO().m_uid);
     }
@@ -135,7 +135,7 @@ internal static class SpearPickup
     {
         __state = ZDOID.None;
         Techniques build = Techniques.Local;
-        if (build == null || !build.Own(__instance) || build.Rank(-1) == 0 || !__0) return;
+        if (build == null || !build.Own(__instance) || build.Rank(Card.Retrieval) == 0 || !__0) return;
         ZNetView view = __0.GetComponent<ZNetView>();
         if (view && view.IsValid()) __state = view.GetZDO().m_uid;
     }
@@ -197,7 +197,7 @@ internal static class StaggerImpact
             return;
         }
         ZDO data = SurvivalPlugin.Data(__instance);
-        if (data != null && data.GetString("OdinsTrials.Creature", "").Length > 0)
+        if (data != null && data.GetString(MeadowsWaves.Tag, "").Length > 0)
             __state = __instance.IsStaggering();
     }
 
@@ -209,7 +209,7 @@ internal static class StaggerImpact
         if (!player) return;
         ZDO data = SurvivalPlugin.Data(__instance);
         if (data == null) return;
-        string creature = data.GetString("OdinsTrials.Creature", "");
+        string creature = data.GetString(MeadowsWaves.Tag, "");
         if (creature.Length > 0 && SurvivalPlugin.Instance)
             SurvivalPlugin.Instance.Session.CombatNotice(player, creature, data.m_uid, "stagger");
     }

@@ -171,7 +171,7 @@ namespace OdinsTrials
             do name = (selectedHard ? "OdinsTrials_Hard_" : "OdinsTrials_") +
                 Guid.NewGuid().ToString("N").Substring(0, 10);
             while (SaveSystem.TryGetSaveByName(name, SaveDataType.World, out _));
-            World world = new World(name, "OTMeadow1"){ m_fileSource = FileHelpers.FileSource.Local };
+            World world = new World(name, ArenaPreset.Seed){ m_fileSource = FileHelpers.FileSource.Local };
             SaveSystem.SetSaveNumber(0U); world.SaveWorldFWLData(DateTime.Now);
             if (world == null || world.m_dataError != World.SaveDataError.None || world.m_uid == 0)
                 throw new InvalidOperationException("The arena world could not be created.");

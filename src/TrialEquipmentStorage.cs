@@ -67,7 +67,7 @@ static class EquipmentGraveStorage
     static void Postfix(Inventory __instance)
     {
         var slots = __instance.GetAllItems()
-            .Where(i => i.m_customData.ContainsKey("OdinsTrials.EquipmentSlot")).ToArray();
+            .Where(i => i.m_customData.ContainsKey(TrialEquipmentSlots.Tag)).ToArray();
         if (slots.Length == 0) return;
         // Rows needed for every item, rounded up. For example, 23 items at width 8 give (23 + 7) /
         // 8 = 3 rows.
@@ -75,7 +75,7 @@ static class EquipmentGraveStorage
         __instance.SetHeight(height);
         // Every stored item leaves its extra-row cell and loses its marker before any of them gets
         // a free cell.
-        foreach (var item in slots) { item.m_gridPos = new(-1, -1); item.m_customData.Remove("OdinsTrials.EquipmentSlot"); }
+        foreach (var item in slots) { item.m_gridPos = new(-1, -1); item.m_customData.Remove(TrialEquipmentSlots.Tag); }
         foreach (var item in slots) item.m_gridPos = TrialEquipmentSlots.Free(__instance);
         WeaponProgression.Changed(__instance);
     }

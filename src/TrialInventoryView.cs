@@ -351,7 +351,7 @@ namespace OdinsTrials
                 {
                     return false;
                 }
-                placed.m_customData["OdinsTrials.EquipmentSlot"] = slot.ToString();
+                placed.m_customData[TrialEquipmentSlots.Tag] = slot.ToString();
                 player.EquipItem(placed, true);
             }
             finally

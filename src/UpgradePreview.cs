@@ -64,10 +64,10 @@ internal static class UpgradePreview {
   int family = WeaponPlan.Family(prefab);
   if (family >= 0) {
    for (int branch = 0; branch < 3; branch++)
-    if (WeaponPlan.Variant(family, -1500, branch) == prefab)
+    if (WeaponPlan.Variant(family, WeaponPlan.GemCard, branch) == prefab)
      return new[] { "Blood: damage at low health", "Storm: chain lightning", "Primal: poison and root" }[branch];
    for (int branch = 0; branch < 2; branch++)
-    if (WeaponPlan.Variant(family, -1501, branch) == prefab)
+    if (WeaponPlan.Variant(family, WeaponPlan.EssenceCard, branch) == prefab)
      return branch == 0 ? "Thunderblood" : "Frostfire";
   }
   var status = item.m_shared.m_attackStatusEffect;
@@ -168,7 +168,7 @@ internal static class UpgradePreview {
    before = inventory.GetAllItems().FirstOrDefault(i => Techniques.Prefab(i) == "ShieldWood");
    after = Target("ShieldWood", before == null ? 1 : before.m_quality + (id == -115 ? 1 : 0), before);
    action = id == -115 ? "Quality upgrade" : "New shield";
-  } else if (id == -15) {
+  } else if (id == OdinsTrials.Card.FireAmmo) {
    before = player.GetAmmoItem(); after = Target(TrialAmmo.Prefab, 1); action = "Added arrow type · earlier types stay";
   }
   return after == null ? null : Compare(player, before, after, action, chance);

@@ -65,7 +65,7 @@ internal static class WeaponPlan {
  /// </summary>
  internal static int UpgradeId(int stage, int family) =>
   family == 8 ? NewId(stage, family) - 20
-  : stage == 0 ? (family == 2 ? -1420 : NewId(stage, family) - 10)
+  : stage == 0 ? (family == 2 ? Card.EarlyAxesUpgrade : NewId(stage, family) - 10)
   : NewId(stage, family) - 20;
  internal static bool Decode(int id, out int stage, out int family, out bool upgrade) {
   for (stage = 0; stage < 8; stage++)

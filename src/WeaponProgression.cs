@@ -30,10 +30,10 @@ internal static class WeaponProgression
 		if (item == null || WeaponPlan.Family(Techniques.Prefab(item)) < 0) return;
 		// SharedData is a reference other items may hold, so it is shallow-cloned before the cap
 		// is raised to 10, keeping the change off those items.
-		if (item.m_shared.m_maxQuality != 10)
+		if (item.m_shared.m_maxQuality != WeaponPlan.MaxQuality)
 		{
 			item.m_shared = (ItemDrop.ItemData.SharedData)clone.Invoke(item.m_shared, null);
-			item.m_shared.m_maxQuality = 10;
+			item.m_shared.m_maxQuality = WeaponPlan.MaxQuality;
 		}
 		// The tag is what RestoreTrialWeaponQuality looks for to reapply the cap after a load.
 		item.m_customData[Tag] = "1";
@@ -107,7 +107,7 @@ internal static class WeaponProgression
 			if (WeaponPlan.Paths[stage][f] == null) continue;
 			var owned = Owned(inv, f, stage);
 			// An upgrade card and an evolve card can both be offered for the same family.
-			if (owned != null && owned.m_quality < 10) pool.Add(WeaponPlan.UpgradeId(stage, f));
+			if (owned != null && owned.m_quality < WeaponPlan.MaxQuality) pool.Add(WeaponPlan.UpgradeId(stage, f));
 			if (CanAcquire(inv, stage, f)) pool.Add(WeaponPlan.NewId(stage, f));
 		}
 	}
@@ -152,7 +152,7 @@ internal static class WeaponProgression
 		var old = Owned(inv, family, stage);
 		if (upgrade)
 		{
-			if (old == null || old.m_quality >= 10) return false;
+			if (old == null || old.m_quality >= WeaponPlan.MaxQuality) return false;
 			Prepare(old);
 			int previous = old.m_quality;
 			// The roll comes from the run seed and the attempt count. The count rises on success
@@ -191,7 +191,7 @@ internal static class WeaponProgression
 		var item = pf.GetComponent<ItemDrop>().m_itemData.Clone();
 		item.m_dropPrefab = pf; item.m_stack = 1;
 		// Quality carries over, clamped to 1–10; a fresh grant starts at Q1.
-		item.m_quality = old == null ? 1 : Math.Min(10, Math.Max(1, old.m_quality));
+		item.m_quality = old == null ? 1 : Math.Min(WeaponPlan.MaxQuality, Math.Max(1, old.m_quality));
 		// Cleared here; equipment is restored through EquipItem further down, which keeps the
 		// player's equip state consistent.
 		item.m_equipped = false;

@@ -21,7 +21,7 @@ namespace OdinsTrials
 		/// Other card families are checked first; the local range is the last match.
 		/// </summary>
 		internal static bool IsNew(int id) => (WeaponProgression.IsCard(id) && !WeaponProgression.IsUpgrade(id)) || ArmorProgression.IsNew(id) || Card.IsAxeHead(id) || CapeRewards.IsNew(id) || LateWeapons.IsNew(id) || PlainsWeapons.IsNew(id) || MountainWeapons.IsNew(id) || SwampWeapons.IsNew(id) || ForestWeapons.IsNew(id) || (id <= NewBase && id > NewBase - Prefabs.Length);
-		internal static bool IsUpgrade(int id) => WeaponProgression.IsUpgrade(id) || ArmorProgression.IsUpgrade(id) || id == -1420 || CapeRewards.IsUpgrade(id) || LateWeapons.IsUpgrade(id) || PlainsWeapons.IsUpgrade(id) || MountainWeapons.IsUpgrade(id) || SwampWeapons.IsUpgrade(id) || ForestWeapons.IsUpgrade(id) || (id <= UpgradeBase && id > UpgradeBase - Prefabs.Length);
+		internal static bool IsUpgrade(int id) => WeaponProgression.IsUpgrade(id) || ArmorProgression.IsUpgrade(id) || id == Card.EarlyAxesUpgrade || CapeRewards.IsUpgrade(id) || LateWeapons.IsUpgrade(id) || PlainsWeapons.IsUpgrade(id) || MountainWeapons.IsUpgrade(id) || SwampWeapons.IsUpgrade(id) || ForestWeapons.IsUpgrade(id) || (id <= UpgradeBase && id > UpgradeBase - Prefabs.Length);
 
 		internal static bool IsGear(int id) => IsNew(id) || IsUpgrade(id);
 
@@ -155,25 +155,25 @@ namespace OdinsTrials
 
 		internal static UnityEngine.Sprite Icon(Player p, int id)
 		{
-			if (id == -14) return RestedReward.Icon();
+			if (id == Card.Rested) return RestedReward.Icon();
 			string prefab = WeaponPlan.IsInfusion(id) ? WeaponInfusions.Materials(id)[0]
 				: IsGear(id) ? Prefab(id)
 				: FoodRewards.IsFood(id) ? FoodRewards.FirstPrefab(id) : null;
 			// Non-negative ids are cast directly to a skill type. This only feeds the fallback
 			// icon.
-			Skills.SkillType skill = (Skills.SkillType)(id >= 0 ? id : id == -13 ? 6 : id == -12 ? 108 : 102);
+			Skills.SkillType skill = (Skills.SkillType)(id >= 0 ? id : id == Card.Guard ? 6 : id == Card.Evasion ? 108 : 102);
 			// Fixed ids override whatever prefab was derived above.
-			if (id == -1) prefab = "SpearFlint";
-			if (id == -2) prefab = "Bow";
-			if (id == -3) prefab = "Club";
-			if (id == -4) prefab = "AxeFlint";
-			if (id == -5) prefab = "KnifeFlint";
-			if (id == -6) prefab = "ShieldWood";
-			if (id == -7) prefab = "ShieldWoodTower";
-			if (id == -8) prefab = "ArmorLeatherChest";
-			if (id == -9) prefab = "ArmorRagsChest";
-			if (id == -10) prefab = "ArrowWood";
-			if (id == -15) prefab = TrialAmmo.Prefab;
+			if (id == Card.Retrieval) prefab = "SpearFlint";
+			if (id == Card.Focus) prefab = "Bow";
+			if (id == Card.FollowThrough) prefab = "Club";
+			if (id == Card.Cleave) prefab = "AxeFlint";
+			if (id == Card.Leap) prefab = "KnifeFlint";
+			if (id == Card.Counter) prefab = "ShieldWood";
+			if (id == Card.Brace) prefab = "ShieldWoodTower";
+			if (id == Card.Leather) prefab = "ArmorLeatherChest";
+			if (id == Card.Sidestep) prefab = "ArmorRagsChest";
+			if (id == Card.Arrows) prefab = "ArrowWood";
+			if (id == Card.FireAmmo) prefab = TrialAmmo.Prefab;
 
 			var ob = prefab != null && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
 			if (ob)

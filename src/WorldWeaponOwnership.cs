@@ -33,7 +33,7 @@ internal static class WorldWeaponOwnership
         if (item.m_customData.TryGetValue(OwnerTag, out string owner)) return owner == Key(player);
         // An untagged item still counts in single player if it carries the trial weapon key, since
         // only this one player could own it there.
-        return ZNet.IsSinglePlayer && item.m_customData.ContainsKey("OdinsTrials.Weapon");
+        return ZNet.IsSinglePlayer && item.m_customData.ContainsKey(WeaponProgression.Tag);
     }
 
     private static bool Nearby(Player player, Vector3 position)
