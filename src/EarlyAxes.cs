@@ -370,10 +370,10 @@ namespace OdinsTrials
             RewardPicker.Hide();
             Menu menu = Menu.instance; menu.Show();
             Transform dialog = menu.m_menuDialog;
-            Transform parent = dialog ? dialog.parent : ((Component)menu.m_continueButton).transform.parent;
+            Transform parent = dialog ? dialog.parent : menu.m_continueButton.transform.parent;
             // The pause dialog is hidden through a CanvasGroup, and its previous alpha,
             // interactable and raycast values are kept so Hide can restore them.
-            if (dialog) { underlying = ((Component)dialog).GetComponent<CanvasGroup>() ?? ((Component)dialog).gameObject.AddComponent<CanvasGroup>(); alpha = underlying.alpha; interact = underlying.interactable; raycasts = underlying.blocksRaycasts; underlying.alpha = 0; underlying.interactable = false; underlying.blocksRaycasts = false; }
+            if (dialog) { underlying = dialog.GetComponent<CanvasGroup>() ?? dialog.gameObject.AddComponent<CanvasGroup>(); alpha = underlying.alpha; interact = underlying.interactable; raycasts = underlying.blocksRaycasts; underlying.alpha = 0; underlying.interactable = false; underlying.blocksRaycasts = false; }
             panel = SagaArt.Shell("OdinsTrials_FoodReplacement", parent, "REPLACE A FOOD"); opening = false;
             TMPro.TMP_Text template = menu.m_continueButton.GetComponentInChildren<TMPro.TMP_Text>(true);
             SagaArt.Label(panel, template, "Incoming food", ArmorPieces.Name(Techniques.Prefab(item)) + " · " + Values(item), 20, new Vector2(850, 30), SagaArt.Point(836, 310), SagaArt.Cream, false);

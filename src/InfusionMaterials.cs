@@ -47,7 +47,7 @@ namespace OdinsTrials
             Player player = plugin.Viking;
             // From here on, false swallows the use. The material is never consumed when dead,
             // holding, outside the player's inventory or with an empty stack.
-            if (player.IsDead() || RunContinuation.Holding || (object)__0 != (object)((Humanoid)player).GetInventory()
+            if (player.IsDead() || RunContinuation.Holding || __0 != player.GetInventory()
                 || !__0.ContainsItem(__1) || __1.m_stack < 1)
                 return false;
             // With no compatible weapon the material is kept and only a notice is shown.

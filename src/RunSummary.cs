@@ -127,10 +127,10 @@ namespace OdinsTrials
 			Label(font,"Results title",title,25,836,281,220,40).color=SagaArt.Gold;
 			Label(font,"Run context",(Rows.Any(r=>r.HardMode)?"Hard":"Normal")+(Rows.Any(r=>r.FastSpawns)?" • ×2 spawns":"")+"  •  "+Rows.Sum(r=>r.Killed)+" mobs  •  "+TimeText(Rows.Sum(r=>r.Seconds))+" active time",20,836,314,730);
 			SagaArt.Picture(panel,"Biome blue linen","card",new Vector2(640,356),SagaArt.Point(836,517));
-			((Graphic)Label(font,"Biomes","BIOME",18,644,375,180,30)).color=SagaArt.Gold;
-			((Graphic)Label(font,"Kills","MOBS",18,792,375,90,30)).color=SagaArt.Gold;
-			((Graphic)Label(font,"Time","TIME",18,892,375,80,30)).color=SagaArt.Gold;
-			((Graphic)Label(font,"Result","RESULT",18,1034,375,170,30)).color=SagaArt.Gold;
+			Label(font,"Biomes","BIOME",18,644,375,180,30).color=SagaArt.Gold;
+			Label(font,"Kills","MOBS",18,792,375,90,30).color=SagaArt.Gold;
+			Label(font,"Time","TIME",18,892,375,80,30).color=SagaArt.Gold;
+			Label(font,"Result","RESULT",18,1034,375,170,30).color=SagaArt.Gold;
 			// Total first, then one row per biome.
 			for(int i=-1;i<8;i++)
 			{

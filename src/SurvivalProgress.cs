@@ -31,7 +31,7 @@ static class SurvivalSkillBonus
     var s = SurvivalPlugin.Instance;
     // A value already at 100 is left alone, and no bonus applies while RewardingClear is set.
     if (s && s.Active && !s.RewardingClear && s.Viking &&
-        (Object)((Character)s.Viking).GetSkills() == (Object)__instance && __0 != Skills.SkillType.Blocking &&
+        s.Viking.GetSkills() == __instance && __0 != Skills.SkillType.Blocking &&
         __0 != Skills.SkillType.Dodge && __result < 100f)
     {
       __result = Mathf.Min(100f, __result + 5 * s.Progress.Rank((int)__0) + ArmorProgression.Bonus(s.Viking, __0));

@@ -238,7 +238,7 @@ namespace OdinsTrials
         internal void CombatNotice(Player attacker, string group, ZDOID target, string type)
         {
             if (!Ready || attacker == null) return;
-            long owner = ((Character)attacker).GetOwner();
+            long owner = attacker.GetOwner();
             // Notices go to the peer that owns the attacker, and locally owned ones are handled
             // directly.
             if (owner == ZNet.GetUID()) CombatReceived(owner, group, target, type);

@@ -117,7 +117,7 @@ internal static class WeaponProgression
 		if (!WeaponPlan.Decode(id, out int stage, out int family, out bool upgrade)) return null;
 		var plugin = SurvivalPlugin.Instance;
 		// Upgrade cards name the weapon actually held, which may differ from the stage path.
-		var owned = upgrade && plugin && plugin.Viking ? Owned(((Humanoid)plugin.Viking).GetInventory(), family, stage) : null;
+		var owned = upgrade && plugin && plugin.Viking ? Owned(plugin.Viking.GetInventory(), family, stage) : null;
 		return owned == null ? WeaponPlan.Paths[stage][family] : Techniques.Prefab(owned);
 	}
 
