@@ -36,8 +36,7 @@ namespace OdinsTrials
             if (!template) return;
             Button clone = UnityEngine.Object.Instantiate(template, template.transform.parent, false);
             clone.name = "OdinsTrialsStart";
-            int index = template.transform.GetSiblingIndex() + 1;
-            clone.transform.SetSiblingIndex(index);
+            clone.transform.SetSiblingIndex(template.transform.GetSiblingIndex() + 1);
             // Without a layout group nothing moves the buttons, so each button below the template
             // is pushed down one row and the clone takes the freed slot. The step is the gap to
             // the nearest lower button, or else the template height with a floor of 30.
@@ -86,8 +85,7 @@ namespace OdinsTrials
             List<Button> list = new List<Button>(___m_menuButtons ?? buttons);
             // If the template is not in the list, IndexOf gives -1 and the clone is inserted
             // first.
-            int templateIndex = list.IndexOf(template);
-            list.Insert(templateIndex + 1, clone);
+            list.Insert(list.IndexOf(template) + 1, clone);
             ___m_menuButtons = list.ToArray();
             ContinueTrialsMenu.Add(__instance, clone, ref ___m_menuButtons);
             NativeMenuBounds.Attach(menu.gameObject);

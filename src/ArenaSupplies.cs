@@ -60,8 +60,7 @@ internal static class ArenaSupplies
     private static Inventory[] Loot(int seed, int stage)
     {
         var food = SupplyFood.Roll(stage, new System.Random(seed + stage * 104729 + 7919));
-        var rollRng = new System.Random(seed + stage * 104729 + 15485863);
-        var potions = SupplyPotions.Roll(stage, rollRng);
+        var potions = SupplyPotions.Roll(stage, new System.Random(seed + stage * 104729 + 15485863));
         var loot = new Inventory[5];
         for (int i = 0; i < 5; i++)
         {

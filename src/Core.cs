@@ -411,8 +411,7 @@ namespace OdinsTrials
             var stage = plugin.Progress.BiomeStage;
             // Prefabs[stage] needs a stage from 0 to 7. Nothing is offered once this stage's cape
             // is owned.
-            var owned = Owned(inv, Prefabs[stage]);
-            if (owned != null) return;
+            if (Owned(inv, Prefabs[stage]) != null) return;
             var prefab = ObjectDB.instance.GetItemPrefab(Prefabs[stage]);
             if (prefab && (Predecessor(inv, stage) != null || inv.CanAddItem(prefab, 1))) pool.Add(-1300 - stage);
         }
@@ -430,8 +429,7 @@ namespace OdinsTrials
             var plugin = SurvivalPlugin.Instance;
             if (!IsGear(id) || !plugin || !plugin.Active || plugin.Viking != player || plugin.Progress.BiomeStage != Index(id)) return false;
             var inv = player.GetInventory();
-            var owned = Owned(inv, Prefab(id));
-            if (owned != null) return false;
+            if (Owned(inv, Prefab(id)) != null) return false;
             // Capes always arrive at quality 1.
             return ArmorProgression.Replace(player, Predecessor(inv, Index(id)), Prefab(id), 1);
         }

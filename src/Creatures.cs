@@ -99,8 +99,7 @@ namespace OdinsTrials
                 // Rejects points within 20 m (400 squared) that are behind the player's facing.
                 if (arena && ((p - viking.transform.position).sqrMagnitude < 400f && Vector3.Dot(viking.transform.forward, p - viking.transform.position) < 0f)) continue;
                 // Skips points with a tamed creature within 8 m (64 squared).
-                bool tamedPresence = Character.GetAllCharacters().Exists(c=>c && (c.transform.position - p).sqrMagnitude < 64f && c.IsTamed());
-                if (tamedPresence) continue;
+                if (Character.GetAllCharacters().Exists(c=>c && (c.transform.position - p).sqrMagnitude < 64f && c.IsTamed())) continue;
                 // Outside the arena, kind 1 becomes kind 0 when the point is more than 4 m above
                 // water.
                 int effective = kind == 1 && !ArenaWorld.Here && p.y > zonesys.m_waterLevel + 4f ? 0 : kind;

@@ -34,8 +34,7 @@ internal static class RewardPicker
 
     internal static RectTransform Rect(string name, Transform parent, Vector2 size, Vector2 position)
     {
-        var objectOf = new GameObject(name, typeof(RectTransform));
-        var rect = (RectTransform)objectOf.transform;
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
         rect.SetParent(parent, false);
         // Centered anchors and pivot make position an offset from the parent's center.
         rect.anchorMin = rect.anchorMax = rect.pivot = new(.5f, .5f);

@@ -104,9 +104,7 @@ namespace OdinsTrials
             if (launching || starting) throw new InvalidOperationException("Another world is already loading.");
             PlayerProfile profile = new PlayerProfile(snapshot.Profile, FileHelpers.FileSource.Local);
             if (!profile.Load()) throw new InvalidOperationException("The run character is missing.");
-            var worldsField = AccessTools.Field(typeof(FejdStartup), "m_worlds");
-            var worlds = (List<World>)worldsField.GetValue(menu);
-            worlds = SaveSystem.GetWorldList();
+            var worlds = SaveSystem.GetWorldList();
             // The world must match both the snapshot UID and the local file source.
             selected = System.Linq.Enumerable.FirstOrDefault(worlds,
                 w => w.m_uid == snapshot.WorldId && w.m_fileSource == FileHelpers.FileSource.Local);

@@ -89,9 +89,8 @@ internal static class UpgradePreview {
  }
  internal static string Compare(Player player, ItemDrop.ItemData before, ItemDrop.ItemData after, string action, int chance = 100) {
   if (after == null) return "Item unavailable.";
-  var title = new List<string> { "<color=#edbd59>" + action + "</color>", ItemName(before) + "\n→ " + ItemName(after) };
-  if (chance < 100) title.Add("<color=#edbd59>On success · " + chance + "%</color>");
-  var rows = title;
+  var rows = new List<string> { "<color=#edbd59>" + action + "</color>", ItemName(before) + "\n→ " + ItemName(after) };
+  if (chance < 100) rows.Add("<color=#edbd59>On success · " + chance + "%</color>");
   if (NativeArmorRules.IsArmor(after)) {
    Stat(rows, "Armor", before == null ? 0 : before.GetArmor(), after.GetArmor());
    string pieceText = Techniques.Prefab(after);
