@@ -255,7 +255,7 @@ namespace OdinsTrials
             character.m_boss = true;
             LateBossRewards.Prepare(character);
             // The run tag and the non-persistent ZDO tie the boss to this run only.
-            zdo.Set(MeadowsWaves.Tag, run);
+            zdo.Set(TrialCreatures.Tag, run);
             zdo.Persistent = false;
             BaseAI ai = boss.GetComponent<BaseAI>();
             if (ai)
@@ -291,7 +291,7 @@ namespace OdinsTrials
 
     [HarmonyPatch(typeof(Heightmap), nameof(Heightmap.GetBiome),
         new Type[] { typeof(Vector3), typeof(float), typeof(bool) })]
-    internal static class ArenaMeadows
+    internal static class ArenaBiome
     {
         private static bool Prefix(Vector3 __0, ref Heightmap.Biome __result)
         {
@@ -598,11 +598,11 @@ namespace OdinsTrials
             if (Current == 0 || !ZNetScene.instance) return;
             if (Current == 5)
             {
-                GameObject dispelWind = new GameObject("Arena mist clearance");
-                dispelWind.transform.SetParent(root, false);
-                Demister demister = dispelWind.AddComponent<Demister>();
-                demister.m_forceField = dispelWind.AddComponent<ParticleSystemForceField>();
-                dispelWind.GetComponent<ParticleSystemForceField>().endRange = 85f;
+                GameObject mistClearance = new GameObject("Arena mist clearance");
+                mistClearance.transform.SetParent(root, false);
+                Demister demister = mistClearance.AddComponent<Demister>();
+                demister.m_forceField = mistClearance.AddComponent<ParticleSystemForceField>();
+                mistClearance.GetComponent<ParticleSystemForceField>().endRange = 85f;
                 ArenaMistBanks.Build(root);
             }
             if (Current == 6) ArenaAshEmbers.Build(root);
@@ -707,21 +707,21 @@ namespace OdinsTrials
     /// </summary>
     internal static class ArenaVisuals
     {
-        internal static void Geometry(Transform treePrefab, Transform clump, bool includeInactive)
+        internal static void Geometry(Transform prefab, Transform parent, bool includeInactive)
         {
             // Only visible meshes are copied, with no colliders, so the ring cannot block
             // movement.
-            foreach (MeshFilter source in treePrefab.GetComponentsInChildren<MeshFilter>(true)
+            foreach (MeshFilter source in prefab.GetComponentsInChildren<MeshFilter>(true)
                      .Where(m => m.sharedMesh && m.GetComponent<MeshRenderer>() &&
                                  (includeInactive || m.gameObject.activeSelf)))
             {
                 GameObject child = new GameObject("Fir mesh");
-                child.transform.SetParent(clump.transform, false);
+                child.transform.SetParent(parent.transform, false);
                 // Each mesh keeps its pose relative to the prefab root, so the copy matches
-                // the prefab under the clump.
-                child.transform.localPosition = treePrefab.transform.InverseTransformPoint(source.transform.position);
-                child.transform.localRotation = Quaternion.Inverse(treePrefab.transform.rotation) * source.transform.rotation;
-                child.transform.localScale = (treePrefab.transform.worldToLocalMatrix *
+                // the prefab under the parent.
+                child.transform.localPosition = prefab.transform.InverseTransformPoint(source.transform.position);
+                child.transform.localRotation = Quaternion.Inverse(prefab.transform.rotation) * source.transform.rotation;
+                child.transform.localScale = (prefab.transform.worldToLocalMatrix *
                                               source.transform.localToWorldMatrix).lossyScale;
                 child.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
                 child.AddComponent<MeshRenderer>().sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;

@@ -246,13 +246,13 @@ namespace OdinsTrials
             if (!Drops.ContainsKey(id)) Drops.Add(id, new Drop { Position = pos, XP = xp, Born = time, Final = final });
         }
 
-        internal bool Take(ZDOID id, Vector3 player, float now, out Drop result) => TakeWithin(id, player, now, 2.8f, out result);
+        internal bool Take(ZDOID id, Vector3 playerPosition, float now, out Drop result) => TakeWithin(id, playerPosition, now, 2.8f, out result);
 
-        internal bool TakeWithin(ZDOID id, Vector3 player, float now, float radius, out Drop result)
+        internal bool TakeWithin(ZDOID id, Vector3 playerPosition, float now, float radius, out Drop result)
         {
             // A drop can be taken only once it is at least 0.55 s old and within the radius.
             // Comparing squared distances avoids a square root.
-            if (!Drops.TryGetValue(id, out result) || now - result.Born < .55f || (player - result.Position).sqrMagnitude > radius * radius) return false;
+            if (!Drops.TryGetValue(id, out result) || now - result.Born < .55f || (playerPosition - result.Position).sqrMagnitude > radius * radius) return false;
             return Drops.Remove(id);
         }
 
@@ -301,16 +301,16 @@ namespace OdinsTrials
             var meshes = prefab.GetComponentsInChildren<MeshFilter>(true);
             var root = new GameObject("Bloodstone essence");
             root.transform.position = pos + Vector3.up * .45f;
-            foreach (var item in meshes)
+            foreach (var filter in meshes)
             {
-                var renderer = item.GetComponent<MeshRenderer>();
-                if (!renderer || !item.sharedMesh) continue;
+                var renderer = filter.GetComponent<MeshRenderer>();
+                if (!renderer || !filter.sharedMesh) continue;
                 var visual = new GameObject("Bloodstone mesh");
                 visual.transform.SetParent(root.transform, false);
-                visual.transform.localPosition = prefab.transform.InverseTransformPoint(item.transform.position);
-                visual.transform.localRotation = Quaternion.Inverse(prefab.transform.rotation) * item.transform.rotation;
-                visual.transform.localScale = item.transform.lossyScale;
-                visual.AddComponent<MeshFilter>().sharedMesh = item.sharedMesh;
+                visual.transform.localPosition = prefab.transform.InverseTransformPoint(filter.transform.position);
+                visual.transform.localRotation = Quaternion.Inverse(prefab.transform.rotation) * filter.transform.rotation;
+                visual.transform.localScale = filter.transform.lossyScale;
+                visual.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
                 visual.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
             }
             // With no usable mesh the item icon is shown as a sprite. With no icon either, nothing
@@ -359,7 +359,7 @@ namespace OdinsTrials
             var data = SurvivalPlugin.Data(___m_character);
             if (data == null) return true;
             var plugin = SurvivalPlugin.Instance;
-            if (data.GetString(MeadowsWaves.Tag, "").Length == 0 && (!plugin || !plugin.IsEventTarget(___m_character))) return true;
+            if (data.GetString(TrialCreatures.Tag, "").Length == 0 && (!plugin || !plugin.IsEventTarget(___m_character))) return true;
             __result = new List<KeyValuePair<GameObject, int>>();
             var trophy = data.GetPrefab() == "Eikthyr".GetStableHashCode() ? "TrophyEikthyr"
                 : data.GetPrefab() == "gd_king".GetStableHashCode() ? "TrophyTheElder"

@@ -10,7 +10,7 @@ namespace OdinsTrials
     /// Spawns trial creatures near the player or arena and tags them with party, pack and kind so
     /// they can be equipped, counted and removed later.
     /// </summary>
-    internal static class MeadowsWaves
+    internal static class TrialCreatures
     {
         internal const string Tag = "OdinsTrials.Creature", BossAltar = "OdinsTrials.BossAltar", PackKey = "OdinsTrials.Pack";
         /// <summary>
@@ -176,9 +176,9 @@ namespace OdinsTrials
         private static void Prefix(Humanoid __instance, ref GameObject[] ___m_randomWeapon)
         {
             ZDO z = SurvivalPlugin.Data(__instance);
-            int kind = MeadowsWaves.SpawningKind >= 0 ? MeadowsWaves.SpawningKind
+            int kind = TrialCreatures.SpawningKind >= 0 ? TrialCreatures.SpawningKind
                 : (z == null ? -1 : z.GetInt("OdinsTrials.MobKind", -1));
-            if (kind < 0 || !__instance.name.StartsWith(MeadowsWaves.Prefabs[kind])) return;
+            if (kind < 0 || !__instance.name.StartsWith(TrialCreatures.Prefabs[kind])) return;
             // Kind 9 keeps only non-bow weapons and 49 only bows. Kind 52 keeps only GoblinSpear,
             // and 19/53/54 everything else.
             if (kind == 44 || kind == 45)
@@ -202,7 +202,7 @@ namespace OdinsTrials
         /// outer value is kept in __state.
         /// </summary>
         private static void Prefix(OfferingBowl __instance, ZNetView ___m_nview, out ZDOID __state)
-        { __state = Altar; Altar = MeadowsWaves.IsEikthyrBowl(__instance) && ___m_nview && ___m_nview.IsValid() ? ___m_nview.GetZDO().m_uid : ZDOID.None; }
+        { __state = Altar; Altar = TrialCreatures.IsEikthyrBowl(__instance) && ___m_nview && ___m_nview.IsValid() ? ___m_nview.GetZDO().m_uid : ZDOID.None; }
         /// <summary>
         /// A finalizer restores Altar even when the original method throws.
         /// </summary>
@@ -219,7 +219,7 @@ namespace OdinsTrials
             if (NativeOffering.Altar == ZDOID.None) return;
             ZDO z = SurvivalPlugin.Data(__instance.GetComponent<Character>());
             if (z != null && z.IsOwner() && z.GetPrefab()==StringExtensionMethods.GetStableHashCode("Eikthyr"))
-                z.Set(MeadowsWaves.BossAltar, NativeOffering.Altar);
+                z.Set(TrialCreatures.BossAltar, NativeOffering.Altar);
         }
     }
 }

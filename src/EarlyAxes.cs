@@ -18,18 +18,18 @@ namespace OdinsTrials
         static int Other(int id) => id == Card.AxeHead1 ? Card.AxeHead2 : Card.AxeHead1;
         static bool CanComplete(Inventory inv)
         {
-            GameObject item = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Weapon) : null;
-            return item && inv.CanAddItem(item, 1);
+            GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Weapon) : null;
+            return prefab && inv.CanAddItem(prefab, 1);
         }
         internal static void Add(Inventory inv, List<int> pool)
         {
             SurvivalPlugin plugin = SurvivalPlugin.Instance;
             if (!plugin || !plugin.Active || !ObjectDB.instance) return;
             SurvivalProgress progress = plugin.Progress;
-            ItemDrop.ItemData equipped = Owned(inv);
+            ItemDrop.ItemData owned = Owned(inv);
             // Heads are offered only in the first biome stage, without the starter option, and
             // while no Early Axe is owned.
-            if (progress.BiomeStage != 0 || progress.Starter || equipped != null) return;
+            if (progress.BiomeStage != 0 || progress.Starter || owned != null) return;
             // A head is offered only if it is not yet collected and its prefab exists. The other
             // head must also be uncollected, or the inventory must have room for the finished axe,
             // since taking the second head hands over the axe at once.
@@ -44,8 +44,8 @@ namespace OdinsTrials
                 bool complete = SurvivalPlugin.Instance.Progress.Rank(Other(id)) > 0;
                 return complete ? "Second axe head: immediately receive Quality 1 Early Axes. No crafting or materials needed." : "Collect this head, then select the other axe-head card to receive Early Axes automatically. Progress saved for this run; no inventory slot needed for this piece.";
             }
-            ItemDrop.ItemData equipped = Owned(inv);
-            return equipped != null ? "Quality " + equipped.m_quality + " → " + (equipped.m_quality + 1) + ". Full repair." : "Early Axes unavailable.";
+            ItemDrop.ItemData owned = Owned(inv);
+            return owned != null ? "Quality " + owned.m_quality + " → " + (owned.m_quality + 1) + ". Full repair." : "Early Axes unavailable.";
         }
         internal static bool Apply(Player player, int id)
         {
@@ -74,9 +74,9 @@ namespace OdinsTrials
                 WeaponProgression.Prepare(item);
                 return inv.AddItem(item);
             }
-            ItemDrop.ItemData equipped = Owned(inv);
-            equipped.m_quality++;
-            equipped.m_durability = equipped.GetMaxDurability();
+            ItemDrop.ItemData owned = Owned(inv);
+            owned.m_quality++;
+            owned.m_durability = owned.GetMaxDurability();
             AccessTools.Method(typeof(Inventory), "Changed").Invoke(inv, new object[] { true, false });
             return true;
         }
@@ -290,10 +290,10 @@ namespace OdinsTrials
                 if (!Usable(entry)) continue;
                 ArmorPlan.Piece piece = ArmorPlan.Find(entry.Name);
                 if (piece == null || piece.Role != role) continue;
-                int q = ArmorPieces.Amount(entry.Name);
-                if (piece.Part == 0) chest = Math.Max(chest, q);
-                else if (piece.Part == 1) legs = Math.Max(legs, q);
-                else accessory = Math.Max(accessory, q);
+                int amount = ArmorPieces.Amount(entry.Name);
+                if (piece.Part == 0) chest = Math.Max(chest, amount);
+                else if (piece.Part == 1) legs = Math.Max(legs, amount);
+                else accessory = Math.Max(accessory, amount);
             }
             // The set bonus is the weakest of chest, legs and accessory, so a missing part gives
             // 0. A Part other than 0 or 1 counts as an accessory.

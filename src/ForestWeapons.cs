@@ -102,7 +102,7 @@ namespace OdinsTrials
             return IsGear(id) && WeaponProgression.Apply(player, id);
         }
 
-        private static bool Skill(string name, Skills.SkillType skill)
+        private static bool IsWeaponOfSkill(string name, Skills.SkillType skill)
         {
             GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
             // This is false when ObjectDB is missing, the prefab has no ItemDrop, or the item is
@@ -112,11 +112,11 @@ namespace OdinsTrials
                 && prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType == skill;
         }
 
-        internal static bool IsBow(string name) { return Skill(name, Skills.SkillType.Bows); }
-        internal static bool IsSpear(string name) { return Skill(name, Skills.SkillType.Spears); }
-        internal static bool IsAxe(string name) { return Skill(name, Skills.SkillType.Axes); }
-        internal static bool IsKnife(string name) { return Skill(name, Skills.SkillType.Knives); }
-        internal static bool IsClub(string name) { return Skill(name, Skills.SkillType.Clubs); }
+        internal static bool IsBow(string name) { return IsWeaponOfSkill(name, Skills.SkillType.Bows); }
+        internal static bool IsSpear(string name) { return IsWeaponOfSkill(name, Skills.SkillType.Spears); }
+        internal static bool IsAxe(string name) { return IsWeaponOfSkill(name, Skills.SkillType.Axes); }
+        internal static bool IsKnife(string name) { return IsWeaponOfSkill(name, Skills.SkillType.Knives); }
+        internal static bool IsClub(string name) { return IsWeaponOfSkill(name, Skills.SkillType.Clubs); }
     }
 
     [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip",

@@ -93,9 +93,9 @@ namespace OdinsTrials
 		private static Button Footer(string name, string text, float x, System.Action action)
 		{
 			var template = owner.m_continueButton.GetComponentInChildren<TMP_Text>(true);
-			var both = x > 0;
-			return SagaArt.Button(panel, template, name, text, both ? new Vector2(330, 40) : new Vector2(300, 70),
-				SagaArt.Point(both ? 490 : x < 0 ? 660 : 1018, both ? 838 : 750), x == 0, action);
+			var more = x > 0;
+			return SagaArt.Button(panel, template, name, text, more ? new Vector2(330, 40) : new Vector2(300, 70),
+				SagaArt.Point(more ? 490 : x < 0 ? 660 : 1018, more ? 838 : 750), x == 0, action);
 		}
 
 		private static void Show()
@@ -148,8 +148,8 @@ namespace OdinsTrials
 			}
 			for (var i = 0; i < labels.Count; i++)
 			{
-				var slot = i; string fate = step == 0 ? (card == WeaponPlan.GemCard ? new[] { "Blood damage", "Chain lightning", "Poison + root" }[i] : i == 0 ? "Lightning + blood" : "Frost + fire") : "";
-				Image edge; var button = SagaArt.Card(panel, template, i, labels.Count, ArmorPieces.Name(labels[i]), usable[i] ? fate : "No eligible weapon", Icon(labels[i]), () => Select(slot), out edge);
+				var slot = i; string detail = step == 0 ? (card == WeaponPlan.GemCard ? new[] { "Blood damage", "Chain lightning", "Poison + root" }[i] : i == 0 ? "Lightning + blood" : "Frost + fire") : "";
+				Image edge; var button = SagaArt.Card(panel, template, i, labels.Count, ArmorPieces.Name(labels[i]), usable[i] ? detail : "No eligible weapon", Icon(labels[i]), () => Select(slot), out edge);
 				SagaCards.Tooltip(button, ArmorPieces.Name(labels[i]), usable[i] ? copy[i] : "No eligible owned weapon for this branch.");
 				button.interactable = usable[i]; button.name = "Infusion card " + i; choices.Add(button); edges.Add(edge);
 				if (!usable[i]) { var fade = button.gameObject.AddComponent<CanvasGroup>(); fade.alpha = 0.5f; }
@@ -197,9 +197,9 @@ namespace OdinsTrials
 				var n = page * 3 + selected; if (n >= targets.Count) return;
 				target = targets[n]; step = 2; Show(); return;
 			}
-			var resultOwner = owner; var plugin = mod; var ok2 = plugin.UseMaterial(material, target);
+			var resultOwner = owner; var plugin = mod; var applied = plugin.UseMaterial(material, target);
 			Hide(); if (!plugin.Active || plugin.Progress.Pending == 0) resultOwner.OnClose(); else SurvivalMenu.Refresh(resultOwner);
-			if (!ok2) SurvivalPlugin.Notice("That weapon changed. Your material was kept.");
+			if (!applied) SurvivalPlugin.Notice("That weapon changed. Your material was kept.");
 		}
 
 		internal static void Back()

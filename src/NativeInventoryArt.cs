@@ -7,11 +7,11 @@ namespace OdinsTrials;
 
 internal static class NativeInventoryArt {
 	internal static RectTransform Rect(string name, Transform parent, Vector2 size, Vector2 pos) {
-		var item = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-		item.SetParent(parent, false);
-		item.sizeDelta = size;
-		item.anchoredPosition = pos;
-		return item;
+		var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+		rect.SetParent(parent, false);
+		rect.sizeDelta = size;
+		rect.anchoredPosition = pos;
+		return rect;
 	}
 
 	internal static Image Background(RectTransform root, RectTransform reference) {

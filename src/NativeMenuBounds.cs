@@ -70,14 +70,14 @@ internal sealed class NativeMenuBounds : MonoBehaviour {
 			}
 		}
 
-		var panel = buttons.Select(b => Bounds((RectTransform)b.transform, camera)).ToArray();
-		float bottom = panel.Min(r => r.yMin), top = panel.Max(r => r.yMax);
+		var buttonBounds = buttons.Select(b => Bounds((RectTransform)b.transform, camera)).ToArray();
+		float bottom = buttonBounds.Min(r => r.yMin), top = buttonBounds.Max(r => r.yMax);
 		// Leaves 48 pixels top and bottom; at height 1080, buttons may span 984.
 		float allowed = Screen.height - 96f;
 		if (top - bottom > allowed) {
 			root.localScale *= allowed / (top - bottom);
-			panel = buttons.Select(b => Bounds((RectTransform)b.transform, camera)).ToArray();
-			bottom = panel.Min(r => r.yMin); top = panel.Max(r => r.yMax);
+			buttonBounds = buttons.Select(b => Bounds((RectTransform)b.transform, camera)).ToArray();
+			bottom = buttonBounds.Min(r => r.yMin); top = buttonBounds.Max(r => r.yMax);
 		}
 		// Shifts up if the bottom is under the margin, otherwise down if the top is over it.
 		float correction = bottom < 48f ? 48f - bottom : top > Screen.height - 48f ? Screen.height - 48f - top : 0f;

@@ -290,15 +290,15 @@ internal static class RunContinuation
             if (s.Progress.BiomeStage == 7 && s.Encounter.States != null)
             {
                 // In hard mode the state count is halved, e.g. 60 states give 30.
-                var hardCount = s.Encounter.States.Length / (s.Progress.HardMode ? 2 : 1);
+                var baseCount = s.Encounter.States.Length / (s.Progress.HardMode ? 2 : 1);
                 if (s.Encounter.NorthRosterRevision < 0 || s.Encounter.NorthRosterRevision > 1)
                     throw new InvalidOperationException("This version cannot load the saved Deep North roster.");
                 // The quota is 0 only for a count of 30 at revision 1; otherwise it equals the
                 // count. Only revisions 0 and 1 load.
-                s.Progress.NorthRosterQuota = hardCount == 30 &&
-                    s.Encounter.NorthRosterRevision == 1 ? 0 : hardCount;
+                s.Progress.NorthRosterQuota = baseCount == 30 &&
+                    s.Encounter.NorthRosterRevision == 1 ? 0 : baseCount;
                 s.Progress.LegacyNorthRoster =
-                    hardCount == 62;
+                    baseCount == 62;
             }
             var roster = new EncounterRoster(s.Progress.BiomeStage, s.Progress.HardMode,
                 s.Progress.LegacyNorthRoster, s.Progress.NorthRosterQuota);

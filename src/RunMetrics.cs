@@ -55,12 +55,12 @@ internal static class RunMetrics {
             result.Name = "Infused " + ArmorPieces.Name(infused) + " · Q" + infusion.m_quality;
             return result;
         }
-        if (WeaponPlan.Decode(id, out int slot, out int stage, out bool quality)) {
-            result.Item = WeaponProgression.Owned(m.Viking.GetInventory(), stage, slot);
+        if (WeaponPlan.Decode(id, out int stage, out int family, out bool quality)) {
+            result.Item = WeaponProgression.Owned(m.Viking.GetInventory(), family, stage);
             // With no owned item the baseline is Q1.
             result.Quality = result.Item?.m_quality ?? 1;
             result.QualityAttempt = quality;
-            result.Target = quality && result.Item != null ? Techniques.Prefab(result.Item) : WeaponPlan.Paths[slot][stage];
+            result.Target = quality && result.Item != null ? Techniques.Prefab(result.Item) : WeaponPlan.Paths[stage][family];
             result.Name = (quality ? "Quality: " : result.Item == null ? "Received " : "Evolved ") + ArmorPieces.Name(result.Target);
             return result;
         }
@@ -76,9 +76,9 @@ internal static class RunMetrics {
             if (reward.QualityAttempt) {
                 // Success only when the same item instance ends above its recorded quality. A
                 // missing item counts as a failure.
-                bool quality = reward.Item is { } improved && improved.m_quality > reward.Quality;
-                if (quality) row.UpgradeSuccesses++; else row.UpgradeFailures++;
-                item += " · Q" + reward.Quality + (quality ? " → Q" + reward.Item.m_quality : " unchanged (failed)");
+                bool succeeded = reward.Item is { } improved && improved.m_quality > reward.Quality;
+                if (succeeded) row.UpgradeSuccesses++; else row.UpgradeFailures++;
+                item += " · Q" + reward.Quality + (succeeded ? " → Q" + reward.Item.m_quality : " unchanged (failed)");
             } else if (reward.Target != null) {
                 var match = SurvivalPlugin.Instance.Viking.GetInventory().GetAllItems()
                     .Where(i => Techniques.Prefab(i) == reward.Target).OrderByDescending(i => i.m_quality).FirstOrDefault();

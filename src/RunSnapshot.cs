@@ -158,11 +158,11 @@ internal static class RunNativeState {
         if (!prefab) throw new InvalidOperationException("Missing saved creature: " + s.Prefab);
         // Code run during Instantiate sees the saved kind. The finally block restores the previous
         // value even if Instantiate throws.
-        int oldKind = MeadowsWaves.SpawningKind; MeadowsWaves.SpawningKind = s.Kind;
-        GameObject g; try { g = UnityEngine.Object.Instantiate(prefab, RunSnapshot.Point(s.Position), RunSnapshot.RotationOf(s.Rotation)); } finally { MeadowsWaves.SpawningKind = oldKind; }
+        int oldKind = TrialCreatures.SpawningKind; TrialCreatures.SpawningKind = s.Kind;
+        GameObject g; try { g = UnityEngine.Object.Instantiate(prefab, RunSnapshot.Point(s.Position), RunSnapshot.RotationOf(s.Rotation)); } finally { TrialCreatures.SpawningKind = oldKind; }
         var c = g.GetComponent<Character>(); var z = SurvivalPlugin.Data(c);
         if (z == null) throw new InvalidOperationException("Creature has no network state.");
-        z.Set(MeadowsWaves.Tag, run); z.Set("OdinsTrials.MobKind", s.Kind); z.Persistent = false;
+        z.Set(TrialCreatures.Tag, run); z.Set("OdinsTrials.MobKind", s.Kind); z.Persistent = false;
         c.SetLevel(s.Level); c.SetMaxHealth(s.MaxHealth); c.SetHealth(s.Health); c.m_boss = s.Boss; if (s.Boss) LateBossRewards.Prepare(c); Effects(c, s.Effects);
         var ai = g.GetComponent<BaseAI>(); if (ai) { ai.SetHuntPlayer(true); ai.Alert(); } return c;
     }

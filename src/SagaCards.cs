@@ -18,9 +18,9 @@ namespace OdinsTrials {
             if (id >= 0 || id == Card.FireAmmo) return "";
             if (id == Card.Rested) return RestedReward.Minutes(mod.Progress.BiomeStage) + " min";
             if (Card.IsAxeHead(id)) return "Complete the pair";
-            int skill, values; bool upgrade;
-            if (WeaponPlan.Decode(id, out skill, out values, out upgrade)) {
-                var current = WeaponProgression.Owned(mod.Viking.GetInventory(), values, skill);
+            int stage, family; bool upgrade;
+            if (WeaponPlan.Decode(id, out stage, out family, out upgrade)) {
+                var current = WeaponProgression.Owned(mod.Viking.GetInventory(), family, stage);
                 // The chance is for the next quality. The % is left out at 100, e.g. "Q2 → Q3 ·
                 // 75%".
                 if (upgrade && current != null) { int chance = WeaponPlan.UpgradeSuccessPercent(current.m_quality + 1);
@@ -45,8 +45,8 @@ namespace OdinsTrials {
             if (!tooltipPrefab) return;
             // The game's tooltip stays disabled; it only carries the topic and
             // text that SagaCardTooltip shows in its own panel.
-            var style = card.gameObject.AddComponent<UITooltip>(); style.enabled = false;
-            style.m_tooltipPrefab = tooltipPrefab; style.m_topic = name; style.m_text = text; style.m_gamepadFocusObject = null;
+            var tooltip = card.gameObject.AddComponent<UITooltip>(); tooltip.enabled = false;
+            tooltip.m_tooltipPrefab = tooltipPrefab; tooltip.m_topic = name; tooltip.m_text = text; tooltip.m_gamepadFocusObject = null;
             card.gameObject.AddComponent<SagaCardTooltip>();
         }
     }
@@ -71,10 +71,10 @@ namespace OdinsTrials {
             var detail = SagaArt.Label(panel, text, "Comparison detail", tooltip.m_text, 22, new Vector2(350f, 460f),
                 Vector2.zero, SagaArt.Cream, false);
             detail.alignment = TMPro.TextAlignmentOptions.TopLeft; detail.fontSizeMin = 20f; detail.maxVisibleLines = 24;
-            float details = detail.GetPreferredValues(tooltip.m_text, 350f, 0f).y;
+            float textHeight = detail.GetPreferredValues(tooltip.m_text, 350f, 0f).y;
             // The text height is clamped to 70–540 and the panel adds 145 for the title and
             // margins. For example, 300 of text gives a 445-high panel with the title at y 178.
-            float height = Mathf.Clamp(details, 70f, 540f); panel.sizeDelta = new Vector2(420f, height + 145f);
+            float height = Mathf.Clamp(textHeight, 70f, 540f); panel.sizeDelta = new Vector2(420f, height + 145f);
             title.rectTransform.anchoredPosition = new Vector2(0f, height * .5f + 28f);
             detail.rectTransform.sizeDelta = new Vector2(350f, height + 6f); detail.rectTransform.anchoredPosition = new Vector2(0f, -38f);
             panel.SetAsLastSibling();

@@ -18,12 +18,12 @@ namespace OdinsTrials
         /// Bound once to the private UpdateNavigation. Refresh calls it to rerun the navigation
         /// pass, and this postfix, after a boss skip changes the buttons.
         /// </summary>
-        private static readonly Action<Menu> update = (Action<Menu>)Delegate.CreateDelegate(typeof(Action<Menu>),
+        private static readonly Action<Menu> updateNavigation = (Action<Menu>)Delegate.CreateDelegate(typeof(Action<Menu>),
             AccessTools.Method(typeof(Menu), "UpdateNavigation"));
         private static Menu owner;
         private static Button action;
         private static Button skip;
-        internal static void Refresh(Menu menu) => update(menu);
+        internal static void Refresh(Menu menu) => updateNavigation(menu);
 
         /// <summary>
         /// Called every frame from the Update postfix. It does nothing while the menu dialog is

@@ -113,7 +113,7 @@ namespace OdinsTrials
                 Notice("Stand outdoors near Eikthyr's Meadows altar.");
                 return;
             }
-            OfferingBowl altar = MeadowsWaves.NearAltar(viking.transform.position);
+            OfferingBowl altar = TrialCreatures.NearAltar(viking.transform.position);
             ZNetView view = altar ? altar.GetComponentInParent<ZNetView>() : null;
             if (!view || !view.IsValid()) {
                 Notice("Find Eikthyr's altar, then start within 60 metres of it.");
@@ -167,8 +167,8 @@ namespace OdinsTrials
                         FastSpawns = ArenaWorld.FastSpawns,
                         BiomeStage = ArenaWorld.Here ? ArenaStage.Current : 0 };
                 Combat = new Techniques(this);
-                ZDO view = Data(Viking);
-                if (view != null) view.Set(PartyKey, Party);
+                ZDO data = Data(Viking);
+                if (data != null) data.Set(PartyKey, Party);
                 Deal();
                 prompt = Progress.Pending > 0;
                 Notice("Choose your starting reward. Collect red Bloodstones for XP.");
@@ -208,11 +208,11 @@ namespace OdinsTrials
         internal bool IsEventTarget(Character c)
         {
             if (!Active) return false;
-            ZDO view = Data(c);
-            return view != null && (view.GetString(MeadowsWaves.Tag, "") == Party ||
-                   (Seconds >= SurvivalProgress.BossTime && view.GetPrefab() == "Eikthyr".GetStableHashCode() &&
-                   (view.m_uid == Boss || (Boss == ZDOID.None && Altar != ZDOID.None &&
-                   view.GetZDOID(MeadowsWaves.BossAltar) == Altar))));
+            ZDO data = Data(c);
+            return data != null && (data.GetString(TrialCreatures.Tag, "") == Party ||
+                   (Seconds >= SurvivalProgress.BossTime && data.GetPrefab() == "Eikthyr".GetStableHashCode() &&
+                   (data.m_uid == Boss || (Boss == ZDOID.None && Altar != ZDOID.None &&
+                   data.GetZDOID(TrialCreatures.BossAltar) == Altar))));
         }
 
         internal void EnemyDied(Character monster, HitData last)
@@ -224,7 +224,7 @@ namespace OdinsTrials
             // A northern boss death is fully handled there and sends nothing further.
             if (Session.AdvanceNorthernBoss(monster))
                 return;
-            string group = data.GetString(MeadowsWaves.Tag, "");
+            string group = data.GetString(TrialCreatures.Tag, "");
             if (group.Length > 0) {
                 Player killer = last == null ? null : last.GetAttacker() as Player;
                 // Only melee axe kills by a player count toward technique kill notices.
@@ -234,9 +234,9 @@ namespace OdinsTrials
                     q.Write(group); q.Write(data.m_uid);
                     q.Write(monster.transform.position); });
             } else if (data.GetPrefab() == "Eikthyr".GetStableHashCode() &&
-                       data.GetZDOID(MeadowsWaves.BossAltar) != ZDOID.None)
+                       data.GetZDOID(TrialCreatures.BossAltar) != ZDOID.None)
                 Session.Send("altarDeath", q => {
-                    q.Write(data.m_uid); q.Write(data.GetZDOID(MeadowsWaves.BossAltar));
+                    q.Write(data.m_uid); q.Write(data.GetZDOID(TrialCreatures.BossAltar));
                     q.Write(monster.transform.position); });
         }
 
@@ -304,10 +304,10 @@ namespace OdinsTrials
                     RewardingClear = true;
                     prompt = true;
                     Stones.Clear();
-                    ZDO view = Data(bound);
+                    ZDO data = Data(bound);
                     // The marker is cleared here even though the run stays active for clear
                     // rewards.
-                    if (view != null && view.IsOwner()) view.Set(PartyKey, "");
+                    if (data != null && data.IsOwner()) data.Set(PartyKey, "");
                     SaveRun();
                     Notice(text + " Choose your remaining rewards.");
                     return;
@@ -336,11 +336,11 @@ namespace OdinsTrials
             WorldWeaponOwnership.Clear();
             SpawnSpacing.Reset();
             FoodReplacement.Hide();
-            ZDO view = Data(bound);
+            ZDO data = Data(bound);
             // The party marker is cleared only by the ZDO owner, and only when it still names this
             // party, so a newer run's marker is left alone.
-            if (view != null && view.IsOwner() && Party != null && view.GetString(PartyKey, "") == Party)
-                view.Set(PartyKey, "");
+            if (data != null && data.IsOwner() && Party != null && data.GetString(PartyKey, "") == Party)
+                data.Set(PartyKey, "");
             LeatherBonuses.Publish(bound, false);
             RewardingClear = false;
             RewardPicker.Hide();
@@ -427,7 +427,7 @@ namespace OdinsTrials
             // While the reward prompt isn't ready, the session is ticked with zero elapsed time.
             Session.Tick(RewardPromptReady ? Time.deltaTime : 0f);
             cleanup += Time.deltaTime;
-            if (cleanup > 5f) { cleanup = 0f; MeadowsWaves.CleanOrphans(); }
+            if (cleanup > 5f) { cleanup = 0f; TrialCreatures.CleanOrphans(); }
             if (!worldReady()) return;
             if (pendingStart > 0f && Time.unscaledTime >= pendingStart) {
                 pendingStart = 0f;

@@ -69,7 +69,7 @@ namespace OdinsTrials
             {
                 if (!creature || creature is Player || creature.IsDead()) continue;
                 ZDO data = SurvivalPlugin.Data(creature);
-                if (data != null && data.GetString(MeadowsWaves.Tag, "") == run
+                if (data != null && data.GetString(TrialCreatures.Tag, "") == run
                     && !mobs.ContainsKey(data.m_uid))
                     saved.Creatures.Add(RunNativeState.Creature(creature, -1,
                         data.GetInt("OdinsTrials.MobKind", -1), data.m_uid == boss && !bossDefeated));
@@ -180,8 +180,8 @@ namespace OdinsTrials
             TrackSummons();
             ClearSummons();
             SyncStatistics("Skipped");
-            foreach (ZDOID id in mobs.Keys.ToArray()) MeadowsWaves.Remove(id, run);
-            if (boss != ZDOID.None) MeadowsWaves.Remove(boss, run);
+            foreach (ZDOID id in mobs.Keys.ToArray()) TrialCreatures.Remove(id, run);
+            if (boss != ZDOID.None) TrialCreatures.Remove(boss, run);
             boss = ZDOID.None;
             mobs.Clear(); tickets.Clear(); essence.Drops.Clear();
             mod.GrantRemainingStageLevels();
@@ -204,7 +204,7 @@ namespace OdinsTrials
         {
             if (!CanEnterNext || !ArenaWorld.Here || !ZNet.IsSinglePlayer) return;
             RunMetrics.Snapshot();
-            foreach (ZDOID id in mobs.Keys.ToArray()) MeadowsWaves.Remove(id, run);
+            foreach (ZDOID id in mobs.Keys.ToArray()) TrialCreatures.Remove(id, run);
             // Members and their XP carry over, while all per-stage state is reset below.
             mobs.Clear(); tickets.Clear(); essence.Drops.Clear(); ClearSummons();
             northernPhase = null;
@@ -252,7 +252,7 @@ namespace OdinsTrials
             // A notice counts only if the sender owns the target and the target belongs to the
             // sender's party. A missing ZDO still allows an axe kill but not a stagger.
             if (data != null && (data.GetOwner() != sender ||
-                data.GetString(MeadowsWaves.Tag, "") != group)) return;
+                data.GetString(TrialCreatures.Tag, "") != group)) return;
             if (type == "axe") mod.Combat.AxeKill(target);
             else if (type == "stagger" && data != null) mod.Combat.Staggered(target);
         }
@@ -316,7 +316,7 @@ namespace OdinsTrials
             if ((pos - playerPos).sqrMagnitude > 62f * 62f) return false;
             GameObject obj = ZNetScene.instance.FindInstance(id); if (!obj) obj = ZNetScene.instance.GetPrefab(data.GetPrefab());
             if (!obj) return false;
-            if (System.Array.Exists(obj.GetComponentsInChildren<OfferingBowl>(true), MeadowsWaves.IsEikthyrBowl))
+            if (System.Array.Exists(obj.GetComponentsInChildren<OfferingBowl>(true), TrialCreatures.IsEikthyrBowl))
                 return true;
             return obj.GetComponent<LocationProxy>() && data.GetInt(ZDOVars.s_location) == "Eikthyrnir".GetStableHashCode();
         }
@@ -419,7 +419,7 @@ namespace OdinsTrials
                     int number = p.ReadInt(); ZDOID spawned = p.ReadZDOID();
                     Ticket ticket;
                     if (!tickets.TryGetValue(number, out ticket) || ticket.Peer != sender)
-                    { if (spawned != ZDOID.None) MeadowsWaves.Remove(spawned, run); return; }
+                    { if (spawned != ZDOID.None) TrialCreatures.Remove(spawned, run); return; }
                     tickets.Remove(number);
                     if (spawned == ZDOID.None)
                     {
@@ -447,7 +447,7 @@ namespace OdinsTrials
                         else if (Encounter != null)
                         {
                             Encounter.Retry(ticket.Slot);
-                            MeadowsWaves.Remove(spawned, run);
+                            TrialCreatures.Remove(spawned, run);
                         }
                     }
                 }
@@ -463,7 +463,7 @@ namespace OdinsTrials
         bool EligibleBoss(ZDO data)
         {
             return altar != ZDOID.None && data != null && data.GetPrefab() == "Eikthyr".GetStableHashCode()
-                && data.GetZDOID(MeadowsWaves.BossAltar) == altar;
+                && data.GetZDOID(TrialCreatures.BossAltar) == altar;
         }
 
         void Client(long sender, ZPackage p)
@@ -480,7 +480,7 @@ namespace OdinsTrials
                 // Reads run, altar, origin, age, XP, boss and names in the order State writes
                 // them.
                 mod.State(group, p.ReadZDOID(), p.ReadVector3(), p.ReadInt(), p.ReadInt(), p.ReadZDOID(), p.ReadString());
-                int west = p.ReadInt(); if (mod.Party == group) mod.SyncBossRewards(west);
+                int bossRewards = p.ReadInt(); if (mod.Party == group) mod.SyncBossRewards(bossRewards);
                 // The rest of the package is the essence ledger written by essence.Write.
                 if (mod.Party == group) mod.Stones.Sync(p); }
             else if (group == mod.Party && action == "pickup")
@@ -491,7 +491,7 @@ namespace OdinsTrials
             {
                 int number = p.ReadInt(); int kind = p.ReadInt(), characterLevel = p.ReadInt();
                 float bearing = p.ReadSingle();
-                ZDOID spawned = MeadowsWaves.Spawn(group, mod.Origin, bearing, kind, number, characterLevel);
+                ZDOID spawned = TrialCreatures.Spawn(group, mod.Origin, bearing, kind, number, characterLevel);
                 Send("spawned", q => { q.Write(group); q.Write(number); q.Write(spawned); });
             }
         }
@@ -546,8 +546,8 @@ namespace OdinsTrials
             foreach (Character c in Character.GetAllCharacters().Where(x => x && !(x is Player) && !x.IsTamed()).ToArray())
             {
                 ZDO data = SurvivalPlugin.Data(c);
-                if (data != null && data.GetString(MeadowsWaves.Tag, "") == run && data.m_uid != boss
-                    && !mobs.ContainsKey(data.m_uid)) MeadowsWaves.Remove(data.m_uid, run);
+                if (data != null && data.GetString(TrialCreatures.Tag, "") == run && data.m_uid != boss
+                    && !mobs.ContainsKey(data.m_uid)) TrialCreatures.Remove(data.m_uid, run);
             }
         }
         bool InArena(Vector3 point)
@@ -566,9 +566,9 @@ namespace OdinsTrials
                 ZDO data = SurvivalPlugin.Data(c);
                 // Only ZDOs owned by this peer can be tagged. Tagged creatures are made
                 // non-persistent and set to hunt players.
-                if (data != null && data.IsOwner() && data.GetString(MeadowsWaves.Tag, "") == "")
+                if (data != null && data.IsOwner() && data.GetString(TrialCreatures.Tag, "") == "")
                 {
-                    data.Set(MeadowsWaves.Tag, run); data.Persistent = false;
+                    data.Set(TrialCreatures.Tag, run); data.Persistent = false;
                     BaseAI ai = c.GetComponent<BaseAI>();
                     if (ai) { ai.SetHuntPlayer(true); ai.Alert(); }
                 }
@@ -591,7 +591,7 @@ namespace OdinsTrials
                 // portal. No Final drop is made, so the run continues.
                 if (ArenaWorld.Here && altar == ZDOID.None && biomeStage < ArenaStage.LastStage)
                 {
-                    foreach (Member bonus in members.Values) bonus.Xp += StageExperience.BossXp;
+                    foreach (Member member in members.Values) member.Xp += StageExperience.BossXp;
                     ArenaStage.OpenPortal(); Broadcast();
                     SurvivalPlugin.Notice(ArenaStage.BossName + " defeated! Collect the trophy, then enter the " + ArenaStage.NextName + " portal.");
                     return;
@@ -605,7 +605,7 @@ namespace OdinsTrials
             Mob m;
             // A kill counts only for a tracked mob, reported by its current or last known owner
             // and tagged with this run.
-            if (!mobs.TryGetValue(target, out m) || (data == null ? m.LastOwner : data.GetOwner()) != sender || (data != null && data.GetString(MeadowsWaves.Tag, "") != run)) return;
+            if (!mobs.TryGetValue(target, out m) || (data == null ? m.LastOwner : data.GetOwner()) != sender || (data != null && data.GetString(TrialCreatures.Tag, "") != run)) return;
             // If the roster refuses the kill, nothing is removed or dropped.
             if (Encounter != null && !Encounter.Kill(m.Slot)) return;
             mobs.Remove(target); SyncStatistics();
@@ -645,7 +645,7 @@ namespace OdinsTrials
                     }
             if (picked) Broadcast();
             if (!complete) return;
-            foreach (Member park in positions.Keys) Tell(park.Peer, "end", q =>
+            foreach (Member member in positions.Keys) Tell(member.Peer, "end", q =>
             { q.Write(run); q.Write(true); q.Write((int)age); q.Write(ArenaStage.BossName + " defeated. " + ArenaStage.Name + " complete!"); });
             Clear();
         }
@@ -770,11 +770,11 @@ namespace OdinsTrials
             {
                 director = new SpawnDirector(Encounter, biomeStage,
                     Guid.NewGuid().GetHashCode(), ArenaWorld.FastSpawns);
-                MeadowsWaves.PrepareHeavyRoutes(biomeStage, origin);
+                TrialCreatures.PrepareHeavyRoutes(biomeStage, origin);
             }
             Character[] live = Character.GetAllCharacters().Where(c => c && !(c is Player) && !c.IsDead() &&
                 !c.IsTamed() && InArena(c.transform.position) && SurvivalPlugin.Data(c) != null &&
-                SurvivalPlugin.Data(c).GetString(MeadowsWaves.Tag, "") == run && SurvivalPlugin.Data(c).m_uid != boss &&
+                SurvivalPlugin.Data(c).GetString(TrialCreatures.Tag, "") == run && SurvivalPlugin.Data(c).m_uid != boss &&
                 !mobs.ContainsKey(SurvivalPlugin.Data(c).m_uid)).ToArray();
             // Untracked run creatures, such as summons, count toward the director's load, with
             // each counted at level 1 or higher.
@@ -801,10 +801,10 @@ namespace OdinsTrials
         void Clear()
         {
             ArenaStage.RemovePortal();
-            if (run != null) foreach (ZDOID id in mobs.Keys.ToArray()) MeadowsWaves.Remove(id, run);
+            if (run != null) foreach (ZDOID id in mobs.Keys.ToArray()) TrialCreatures.Remove(id, run);
             ClearSummons();
             // An altar boss is left in the world, and only an arena boss is removed.
-            if (boss != ZDOID.None && altar == ZDOID.None && run != null) MeadowsWaves.Remove(boss, run);
+            if (boss != ZDOID.None && altar == ZDOID.None && run != null) TrialCreatures.Remove(boss, run);
             // Clearing retired lets players who left join the next run.
             essence.Drops.Clear(); mobs.Clear(); tickets.Clear(); members.Clear(); retired.Clear();
             run = null; boss = ZDOID.None; bossDefeated = false; Encounter = null; director = null; northernPhase = null;

@@ -75,12 +75,12 @@ namespace OdinsTrials
             if(RestedReward.Eligible(Player))pool.Special.Add(Card.Rested);
             var inv=Player.GetInventory().GetAllItems();
             var equipped=Player.GetCurrentWeapon();if(equipped!=null&&Usable(equipped))pool.Equipped.Add((int)equipped.m_shared.m_skillType);
-            var ammoTools=inv.Where(i=>i.m_shared.m_itemType==ItemDrop.ItemData.ItemType.Ammo).ToList();
+            var ammoItems=inv.Where(i=>i.m_shared.m_itemType==ItemDrop.ItemData.ItemType.Ammo).ToList();
             foreach(var item in inv) if(Usable(item)) {
                 // Counts the ammo stacks held that match this weapon's ammo type. Weapons that
                 // need ammo are offered only while some is carried.
-                var physical=!string.IsNullOrEmpty(item.m_shared.m_ammoType) ? ammoTools.Where(a=>a.m_shared.m_ammoType==item.m_shared.m_ammoType).Sum(a=>a.m_stack) : 0;
-                var skill=item.m_shared.m_skillType;bool live=string.IsNullOrEmpty(item.m_shared.m_ammoType)||physical>0;
+                var ammoCount=!string.IsNullOrEmpty(item.m_shared.m_ammoType) ? ammoItems.Where(a=>a.m_shared.m_ammoType==item.m_shared.m_ammoType).Sum(a=>a.m_stack) : 0;
+                var skill=item.m_shared.m_skillType;bool live=string.IsNullOrEmpty(item.m_shared.m_ammoType)||ammoCount>0;
                 if(item.IsWeapon()) {
                     if(live) AddSkill(pool.Weapons,skill);
                 }
@@ -218,7 +218,7 @@ namespace OdinsTrials
             if(ArenaWorld.Here)return true;
             var da=SurvivalPlugin.Data(a);var db=SurvivalPlugin.Data(b);
             // Outside the arena, both creatures need the same non-empty trial tag.
-            return da!=null&&db!=null&&da.GetString(MeadowsWaves.Tag,"")!=""&&da.GetString(MeadowsWaves.Tag,"")==db.GetString(MeadowsWaves.Tag,"");
+            return da!=null&&db!=null&&da.GetString(TrialCreatures.Tag,"")!=""&&da.GetString(TrialCreatures.Tag,"")==db.GetString(TrialCreatures.Tag,"");
         }
     }
     [HarmonyLib.HarmonyPatch(typeof(BaseAI),nameof(BaseAI.IsEnemy),new Type[]{typeof(Character),typeof(Character)})]

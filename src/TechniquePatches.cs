@@ -197,7 +197,7 @@ internal static class StaggerImpact
             return;
         }
         ZDO data = SurvivalPlugin.Data(__instance);
-        if (data != null && data.GetString(MeadowsWaves.Tag, "").Length > 0)
+        if (data != null && data.GetString(TrialCreatures.Tag, "").Length > 0)
             __state = __instance.IsStaggering();
     }
 
@@ -209,7 +209,7 @@ internal static class StaggerImpact
         if (!player) return;
         ZDO data = SurvivalPlugin.Data(__instance);
         if (data == null) return;
-        string creature = data.GetString(MeadowsWaves.Tag, "");
+        string creature = data.GetString(TrialCreatures.Tag, "");
         if (creature.Length > 0 && SurvivalPlugin.Instance)
             SurvivalPlugin.Instance.Session.CombatNotice(player, creature, data.m_uid, "stagger");
     }

@@ -94,9 +94,9 @@ namespace OdinsTrials
         internal static bool Upgrade(Player player)
         {
             if (!CanUpgrade(player)) return false;
-            var material = ObjectDB.instance.GetItemPrefab(Prefab);
-            var ammo = material.GetComponent<ItemDrop>().m_itemData.Clone();
-            ammo.m_dropPrefab = material;
+            var prefab = ObjectDB.instance.GetItemPrefab(Prefab);
+            var ammo = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            ammo.m_dropPrefab = prefab;
             ammo.m_stack = 1;
             ammo.m_equipped = false;
             // The marker is set before AddItem, so the rescan after the inventory change finds

@@ -22,7 +22,7 @@ namespace OdinsTrials
         private static readonly FieldInfo drag = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
         private static readonly FieldInfo dragInventory = AccessTools.Field(typeof(InventoryGui), "m_dragInventory");
         private static readonly MethodInfo setupDrag = AccessTools.Method(typeof(InventoryGui), "SetupDragItem");
-        private static readonly MethodInfo selected = AccessTools.Method(typeof(InventoryGui), "OnSelectedItem");
+        private static readonly MethodInfo onSelectedItem = AccessTools.Method(typeof(InventoryGui), "OnSelectedItem");
         private static readonly MethodInfo tooltip = AccessTools.Method(typeof(InventoryGrid), "CreateItemTooltip");
 
         private static readonly MethodInfo group = AccessTools.Method(
@@ -40,7 +40,7 @@ namespace OdinsTrials
         private bool hiddenCraft;
         private bool craftWasActive;
         private bool containerMoved;
-        private float refresh;
+        private float nextRefresh;
         private Vector2 containerMin;
         private Vector2 containerMax;
         private Vector2 containerPivot;
@@ -162,9 +162,9 @@ namespace OdinsTrials
             MoveContainer();
             // The refresh uses unscaled time so it still runs when the game is paused. It rebuilds
             // at most ten times a second.
-            if (Time.unscaledTime >= refresh)
+            if (Time.unscaledTime >= nextRefresh)
             {
-                refresh = Time.unscaledTime + .1f;
+                nextRefresh = Time.unscaledTime + .1f;
                 Refresh();
             }
             if (Focus >= 0)
@@ -334,10 +334,10 @@ namespace OdinsTrials
             {
                 // This is the zero value of whatever enum type OnSelectedItem's fourth parameter
                 // has, so the type never has to be named here.
-                var empty = Enum.ToObject(selected.GetParameters()[3].ParameterType, 0);
+                var empty = Enum.ToObject(onSelectedItem.GetParameters()[3].ParameterType, 0);
                 // This acts as if the player had clicked the slot's cell in the player grid, so
                 // native code carries out the move or swap.
-                selected.Invoke(gui, new object[]
+                onSelectedItem.Invoke(gui, new object[]
                 {
                     gui.m_playerGrid,
                     TrialEquipmentSlots.Item(player, slot),

@@ -101,8 +101,8 @@ internal static class UpgradePreview {
     // Part 0 carries no bonus row; part 1 shows health, others stamina.
     if (piece.Part != 0) Stat(rows, piece.Part == 1 ? "Health bonus" : "Stamina bonus", oldAmount, amount);
     rows.Add(ArmorProgression.SetDescription(pieceText));
-    int equippedSet = ArmorProgression.EquippedCount(player, piece.Role, after), after3 = PathAfter(player, piece.Role, after);
-    rows.Add("Set if equipped: " + equippedSet + "/3" + (after3 > 0 ? " · +" + after3 + " active" : " · incomplete"));
+    int equippedSet = ArmorProgression.EquippedCount(player, piece.Role, after), activeAfter = PathAfter(player, piece.Role, after);
+    rows.Add("Set if equipped: " + equippedSet + "/3" + (activeAfter > 0 ? " · +" + activeAfter + " active" : " · incomplete"));
     // Swapping a piece can also break another role's set, so every role is checked and only
     // changed ones are listed.
     for (int part = 0; part < 3; part++) {

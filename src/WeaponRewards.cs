@@ -175,10 +175,10 @@ namespace OdinsTrials
 			if (id == Card.Arrows) prefab = "ArrowWood";
 			if (id == Card.FireAmmo) prefab = TrialAmmo.Prefab;
 
-			var ob = prefab != null && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-			if (ob)
+			var itemPrefab = prefab != null && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+			if (itemPrefab)
 			{
-				var data = ob.GetComponent<ItemDrop>().m_itemData;
+				var data = itemPrefab.GetComponent<ItemDrop>().m_itemData;
 				// Item icons are used only when the prefab defines some; otherwise the skill icon
 				// is used, or null.
 				if (data.m_shared.m_icons != null && data.m_shared.m_icons.Length > 0)

@@ -13,7 +13,7 @@ public class AltarTests : Trial
     static OfferingBowl Altar => Object.FindObjectsByType<OfferingBowl>(FindObjectsSortMode.None).Single();
     static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0, a.z), new Vector3(b.x, 0, b.z));
     static Character[] Pack(string party) => Character.GetAllCharacters().Where(c => c && !c.IsDead() &&
-        SurvivalPlugin.Data(c)?.GetString(MeadowsWaves.Tag) == party).ToArray();
+        SurvivalPlugin.Data(c)?.GetString(TrialCreatures.Tag) == party).ToArray();
 
     void Join()
     {
@@ -53,7 +53,7 @@ public class AltarTests : Trial
         Viking.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("TrophyDeer"), 2);
         Assert.Contains("The ground shakes.", Do("goto LocationProxy", "interact TrophyDeer", "wait 2"));
         var boss = Character.GetAllCharacters().Single(c => c && c.name.StartsWith("Eikthyr"));
-        Assert.Equal(Altar.GetComponentInParent<ZNetView>().GetZDO().m_uid, SurvivalPlugin.Data(boss).GetZDOID(MeadowsWaves.BossAltar));
+        Assert.Equal(Altar.GetComponentInParent<ZNetView>().GetZDO().m_uid, SurvivalPlugin.Data(boss).GetZDOID(TrialCreatures.BossAltar));
         // A boss worn down to its last hit.
         boss.SetHealth(1f);
         Assert.Contains("Eikthyr dies.", Do("goto Eikthyr", "attack"));
@@ -84,7 +84,7 @@ public class AltarTests : Trial
         OrdinaryWorld();
         Do("goto LocationProxy");
         // A creature of an ended run, south of the altar where no deer wander in.
-        var orphan = MeadowsWaves.Spawn("a finished run", Altar.transform.position, Mathf.PI, 0, 0);
+        var orphan = TrialCreatures.Spawn("a finished run", Altar.transform.position, Mathf.PI, 0, 0);
         Assert.NotEqual(ZDOID.None, orphan);
         Do("wait 40");
         Assert.NotNull(ZDOMan.instance.GetZDO(orphan));
